@@ -1237,7 +1237,9 @@ namespace ZenroTra
 
                 }
 
-                // These checks run on the raw reply before final_str is returned.
+                // These checks run on the raw reply before final_str is returned. Once the length
+                // prefix is stripped, the response code stands at index 7, after the id, "13" and
+                // the length.
                 if (resp == "0")
                 {
                     log.Error(": DLL V." + dll_version + @":YONOCASH       :  INFO : RESPONSE [ Error:-101 ]");
@@ -1249,7 +1251,7 @@ namespace ZenroTra
                     return "Error:-101";
                 }
                 resp = resp.Substring(3);
-                if (resp.Substring(0, 1) == "0")
+                if (resp.Substring(7, 1) == "0")
                 {
                     log.Error(": DLL V." + dll_version + @":YONOCASH       :  INFO : RESPONSE [ Error:-101 ]");
                     return "Error:-101";
@@ -3523,7 +3525,7 @@ namespace ZenroTra
                         // Uses the shared System.Random rather than GetRandom. Next(1, 99) gives
                         // 1..98, so the id always pads to two digits.
                         string sid = System.Convert.ToString(random.Next(1, 99));
-                        if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                        if (File.Exists(infpath))
                         {
                             try
                             {
@@ -3536,9 +3538,9 @@ namespace ZenroTra
 
                                 if (string.IsNullOrEmpty(origname))
                                 {
-                                    if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                    if (File.Exists(infpath))
                                     {
-                                        File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                        File.Delete(infpath);
                                     }
                                 }
                                 else
@@ -3549,9 +3551,9 @@ namespace ZenroTra
                                     // probes the ports again.
                                     if ((origname.Substring(0, 3)) != "COM")
                                     {
-                                        if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                        if (File.Exists(infpath))
                                         {
-                                            File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                            File.Delete(infpath);
                                         }
                                     }
                                     else
@@ -3572,9 +3574,9 @@ namespace ZenroTra
                                                     char_data = c;
                                                     if (!Char.IsNumber(char_data))
                                                     {
-                                                        if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                                        if (File.Exists(infpath))
                                                         {
-                                                            File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                                            File.Delete(infpath);
                                                         }
                                                         break;
                                                     }
@@ -3590,9 +3592,9 @@ namespace ZenroTra
                                         }
                                         else
                                         {
-                                            if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                            if (File.Exists(infpath))
                                             {
-                                                File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                                File.Delete(infpath);
                                             }
                                         }
                                     }
@@ -3601,9 +3603,9 @@ namespace ZenroTra
                             catch (Exception ex)
                             {
                                 log.Info(": DLL V." + dll_version + @":readPortName  : ERR: [" + ex.Message.ToString() + "]");
-                                if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                if (File.Exists(infpath))
                                 {
-                                    File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                    File.Delete(infpath);
                                 }
 
                             }
@@ -3728,9 +3730,9 @@ namespace ZenroTra
                                         port.Close();
                                         log.Info(": DLL V." + dll_version + @":readPortName  : ERR: [" + ex.Message.ToString() + "]");
 
-                                        if (File.Exists(@"C:\OBDAVIOKioskPinpad\pinpad.inf"))
+                                        if (File.Exists(infpath))
                                         {
-                                            File.Delete(@"C:\OBDAVIOKioskPinpad\pinpad.inf");
+                                            File.Delete(infpath);
                                         }
 
                                     }
