@@ -33,6 +33,12 @@ namespace ZenroTra.Tests
         }
 
         [Fact]
+        public void SetTimeoutAnswersOneWithoutARequest()
+        {
+            Assert.Equal("1", Plug(Pax).setTimeout("30"));
+        }
+
+        [Fact]
         public void LoadKeyWritesTheMasterKey()
         {
             Assert.Equal("1", Plug(Pax).loadKey("0", Key));

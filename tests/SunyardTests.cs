@@ -32,6 +32,12 @@ namespace ZenroTra.Tests
         }
 
         [Fact]
+        public void SetTimeoutAnswersOneWithoutARequest()
+        {
+            Assert.Equal("1", Plug(Sunyard).setTimeout("30"));
+        }
+
+        [Fact]
         public void LoadKeyLoadsEachKeyType()
         {
             Verifone v = Plug(Sunyard);
