@@ -54,7 +54,6 @@ static class Pinpad
         File.Delete(link);
         File.CreateSymbolicLink(link, slavePath);
         AppDomain.CurrentDomain.ProcessExit += (s, e) => File.Delete(link);
-        Console.CancelKeyPress += (s, e) => File.Delete(link);
         Console.WriteLine("Pinpad on " + link + " -> " + slavePath);
 
         var pending = new StringBuilder();
