@@ -1,6 +1,7 @@
 // Stand-in for the PAX terminal SDK: a simulated terminal with the members the library calls.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -84,14 +85,32 @@ namespace com.pax.mposapi
 
     public class PedManager
     {
-        private static readonly Dictionary<(byte, byte), byte[]> keys = new Dictionary<(byte, byte), byte[]>();
+        private static Dictionary<(byte, byte), byte[]> keys;
         private const byte PinKey = 3;
+        private const string KeyFile = "ped.txt";
+
+        /// <summary>
+        /// The keys written to the PED, kept as a terminal keeps them between runs: in ped.txt in
+        /// the working directory, a line per key (type, index, key as hex), read at first use.
+        /// </summary>
+        private static Dictionary<(byte, byte), byte[]> Keys()
+        {
+            if (keys == null)
+            {
+                keys = new Dictionary<(byte, byte), byte[]>();
+                if (File.Exists(KeyFile))
+                    foreach (string[] f in File.ReadAllLines(KeyFile).Select(l => l.Split(' ')).Where(f => f.Length == 3))
+                        keys[(byte.Parse(f[0]), byte.Parse(f[1]))] = Convert.FromHexString(f[2]);
+            }
+            return keys;
+        }
 
         public string pedGetVer() => "PED-V1.06";
 
         public void pedWriteKey(ST_KEY_INFO keyInfo, ST_KCV_INFO kcvInfo)
         {
-            keys[(keyInfo.ucDstKeyType, keyInfo.ucDstKeyIdx)] = keyInfo.aucDstKeyValue.Take(keyInfo.iDstKeyLen).ToArray();
+            Keys()[(keyInfo.ucDstKeyType, keyInfo.ucDstKeyIdx)] = keyInfo.aucDstKeyValue.Take(keyInfo.iDstKeyLen).ToArray();
+            File.WriteAllLines(KeyFile, keys.Select(k => k.Key.Item1 + " " + k.Key.Item2 + " " + Convert.ToHexString(k.Value)));
         }
 
         /// <summary>
@@ -100,7 +119,7 @@ namespace com.pax.mposapi
         /// </summary>
         public byte[] pedGetPinBlock(byte keyIdx, string expPinLen, byte[] dataIn, byte mode, int timeoutMs)
         {
-            if (!keys.TryGetValue((PinKey, keyIdx), out byte[] key))
+            if (!Keys().TryGetValue((PinKey, keyIdx), out byte[] key))
                 throw new PedException("No PIN key at index " + keyIdx);
             string pin = Card.Current?.NextPin();
             if (pin == null)
