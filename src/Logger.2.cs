@@ -18,9 +18,11 @@ namespace ZenroTra
 
             string msgPrefix = null;
 
-            hour = System.Convert.ToString(System.DateTime.Now.Hour);
-            minute = System.Convert.ToString(System.DateTime.Now.Minute);
-            second = System.Convert.ToString(System.DateTime.Now.Second);
+            // One clock read, so the three parts belong to the same moment.
+            System.DateTime now = System.DateTime.Now;
+            hour = System.Convert.ToString(now.Hour);
+            minute = System.Convert.ToString(now.Minute);
+            second = System.Convert.ToString(now.Second);
 
             // Pads each part to two digits so 9:05:03 becomes "09:05:03".
             hour = hour.PadLeft(2, '0');

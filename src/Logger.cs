@@ -8,7 +8,10 @@ namespace ZenroTra
     {
         public void CreateLogFile(string prmMsg)
         {
-            BasicConfigurator.Configure();
+            // The dated log file is the app.config's appender, configured once per process as
+            // the Verifone constructor does.
+            if (!LogManager.GetRepository().Configured)
+                XmlConfigurator.Configure(new FileInfo("C:" + Path.DirectorySeparatorChar + "OBDAVIO" + Path.DirectorySeparatorChar + "Verifone_Setup_V4.8" + Path.DirectorySeparatorChar + "app.config"));
             ILog logger = LogManager.GetLogger(typeof(Logger));
            
             string dateStr;

@@ -198,6 +198,7 @@ namespace ZenroTra
                 if (Sunyard_getVersion(deli_1) == 1)
                 {
                     ver_str = Marshal.PtrToStringAnsi(deli_1);
+                    Marshal.FreeHGlobal(deli_1);
                     string[] strdet = ver_str.Split('-');
                     // The version is the 4 characters after the first one in the third '-' field.
                     // Fewer than three fields throws IndexOutOfRange.
@@ -207,12 +208,13 @@ namespace ZenroTra
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(deli_1);
                     log.CreateLogFile("getVersion     :  ERR  : Device Closed");
                     return "Error:-100";
                 }
             }
             res_msg = form_Req_Msg("1", "", "");
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-100";
             }
@@ -488,7 +490,7 @@ namespace ZenroTra
             {
                 res_msg = form_Req_Msg("4", "", "");
             }
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-100";
             }
@@ -581,6 +583,7 @@ namespace ZenroTra
                 if (Sunyard_getDetails(deli_1) == 1)
                 {
                     det_str = Marshal.PtrToStringAnsi(deli_1);
+                    Marshal.FreeHGlobal(deli_1);
                     string[] strdet = det_str.Split('|');
                     // The serial is normalised to 8 characters. "12345" becomes "00012345", and
                     // "ABC123456789" keeps its last 8, "23456789".
@@ -597,12 +600,13 @@ namespace ZenroTra
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(deli_1);
                     log.CreateLogFile("getDetails     :  ERR  : Device Closed");
                     return "Error:-101";
                 }
             }
             res_msg = form_Req_Msg("7", "", "");
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-101";
             }
@@ -628,7 +632,7 @@ namespace ZenroTra
             string res_msg = null;
 
             res_msg = form_Req_Msg("8", algName, "");
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-102";
             }
@@ -662,6 +666,7 @@ namespace ZenroTra
                         return "Error:-108";
                     }
                 }
+                else { return "Error:-108"; }
             }
             if (DPK != "#")
             {
@@ -672,11 +677,12 @@ namespace ZenroTra
                         return "Error:-108";
                     }
                 }
+                else { return "Error:-108"; }
             }
             // Only PPK is sent with message 2. DPK is only checked for format.
             msg = hsmmode + "|" + PPK;
             res_msg = form_Req_Msg("2", msg, "");
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-104";
             }
@@ -731,7 +737,7 @@ namespace ZenroTra
                 }
                 if (DPK != "#")
                 {
-                    res_msg = pax_load_key("2", PPK);
+                    res_msg = pax_load_key("2", DPK);
                     if (res_msg == "0")
                     {
                         return res_msg;
@@ -774,6 +780,8 @@ namespace ZenroTra
                     mi = Convert.ToUInt32(DateTime.Now.Millisecond);
                     ml = Convert.ToUInt32(DateTime.Now.Second);
                     ji_end_time = Convert.ToUInt32(DateTime.Now.Hour);
+                    // Past midnight the hour counts on from 24.
+                    if (ji_end_time < jh) ji_end_time += 24;
                     mj = Convert.ToUInt32(DateTime.Now.Minute);
                 }
                 while ((((ji_end_time * 3600 * 1000) + (mj * 60 * 1000) + (ml * 1000) + mi) < ji_start_time));
@@ -784,22 +792,25 @@ namespace ZenroTra
                 ui.scrCls();
                 if (bflag == true)
                 {
+                    name = expdt = cardno = track2data = msk_pan = null;
                     if (hsmmode == "0" || hsmmode == "2") //CLEAR
                     {
                         track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, (byte)3);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_clr.track1.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_clr.track1?.Length);
                         if (track_clr.track1 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 1 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         track1 = Encoding.ASCII.GetString(track_clr.track1);
                         // The first character of track 1 is dropped before splitting on '^'.
                         track1 = track1.Substring(1);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track_clr.track2.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track_clr.track2?.Length);
                         if (track_clr.track2 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         // Hex-encoding the bytes and parsing them back gives the same bytes, so
@@ -820,8 +831,7 @@ namespace ZenroTra
                         track2 = Encoding.ASCII.GetString(hexRawData);
 
                         // Fields are taken only when both tracks are long enough. Otherwise name,
-                        // expdt, cardno and track2data keep the values from the previous card read
-                        // by this instance.
+                        // expdt, cardno and track2data stay empty, as cleared above.
                         if (track1.Length >= 45 && track2.Length >= 21)
                         {
                             string[] wrTrack1 = track1.Split('^');
@@ -850,18 +860,20 @@ namespace ZenroTra
                     if (hsmmode == "1") // MSK
                     {
                         track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, (byte)3);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_bcd.track1.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_bcd.track1?.Length);
                         if (track_bcd.track1 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 1 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         track1 = Encoding.ASCII.GetString(track_bcd.track1);
                         track1 = track1.Substring(1);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track_bcd.track2.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track_bcd.track2?.Length);
                         if (track_bcd.track2 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         // In BCD and DUKPT modes track 2 stays as an uppercase hex string of the
@@ -894,18 +906,20 @@ namespace ZenroTra
                     if (hsmmode == "3") //DUKPT
                     {
                         track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, (byte)3);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track.track1.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track.track1?.Length);
                         if (track.track1 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 1 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         track1 = Encoding.ASCII.GetString(track.track1);
                         track1 = track1.Substring(1);
-                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track.track2.Length);
+                        log.CreateLogFile("pax_getcardinfo:  INFO : Track 2 len" + track.track2?.Length);
                         if (track.track2 == null)
                         {
                             log.CreateLogFile("pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
                         string[] wr = BitConverter.ToString(track.track2).Split('-');
@@ -1066,9 +1080,9 @@ namespace ZenroTra
                 {
                     return "Error:-110";
                 }
-                else if (res_msg.Substring(0, 1) == "0")
+                else if (res_msg.Substring(3, 1) == "0")
                 {
-                    return "Error:-" + res_msg.Substring(1, 3);
+                    return "Error:-" + res_msg.Substring(4, 3);
                 }
                 else if (res_msg.Substring(0, 5) == "Error")
                 {
@@ -1169,7 +1183,7 @@ namespace ZenroTra
                 return "1";
             }
             res_msg = form_Req_Msg("6", keyType, keyValue);
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-105";
             }
@@ -1398,7 +1412,7 @@ namespace ZenroTra
             response = "|" + split_response[1];
             string res_msg = null;
             res_msg = form_Req_Msg("3", key_value, response);
-            if (res_msg == "0")
+            if (res_msg == "0" || res_msg.StartsWith("Error"))
             {
                 return "Error:-106";
             }
@@ -1441,27 +1455,27 @@ namespace ZenroTra
                         {
                             strRetVal = Convert.ToString(13);
                         }
-                        if (strRetVal == "=")
+                        else if (strRetVal == "=")
                         {
                             strRetVal = Convert.ToString(6);
                         }
-                        else if ((Convert.ToInt32(strRetVal) > 47) & (Convert.ToInt32(strRetVal) < 58))
+                        else if ((Convert.ToInt32(strRetVal[0]) > 47) & (Convert.ToInt32(strRetVal[0]) < 58))
                         {
-                            strRetVal = Convert.ToString(Convert.ToInt32(strRetVal) - 48);
+                            strRetVal = Convert.ToString(Convert.ToInt32(strRetVal[0]) - 48);
                         }
-                        else if ((Convert.ToInt32(strRetVal) >= 65) & (Convert.ToInt32(strRetVal) <= 70))
+                        else if ((Convert.ToInt32(strRetVal[0]) >= 65) & (Convert.ToInt32(strRetVal[0]) <= 70))
                         {
-                            strRetVal = Convert.ToString(Convert.ToInt32(strRetVal) - 55);
+                            strRetVal = Convert.ToString(Convert.ToInt32(strRetVal[0]) - 55);
                         }
                         intRetValue = Convert.ToInt16(strRetVal);
                         string strRetVal1 = asciiArr.Substring(i + 1, 1);
-                        if ((Convert.ToInt32(strRetVal1) > 47) & (Convert.ToInt32(strRetVal1) < 58))
+                        if ((Convert.ToInt32(strRetVal1[0]) > 47) & (Convert.ToInt32(strRetVal1[0]) < 58))
                         {
-                            strRetVal1 = Convert.ToString(Convert.ToInt32(strRetVal1) - 48);
+                            strRetVal1 = Convert.ToString(Convert.ToInt32(strRetVal1[0]) - 48);
                         }
-                        else if ((Convert.ToInt32(strRetVal1) >= 65) & (Convert.ToInt32(strRetVal1) <= 70))
+                        else if ((Convert.ToInt32(strRetVal1[0]) >= 65) & (Convert.ToInt32(strRetVal1[0]) <= 70))
                         {
-                            strRetVal1 = Convert.ToString(Convert.ToInt32(strRetVal1) - 55);
+                            strRetVal1 = Convert.ToString(Convert.ToInt32(strRetVal1[0]) - 55);
                         }
                         intRetValue1 = Convert.ToInt16(strRetVal1);
                         intRetValue = intRetValue * 16;
@@ -1734,6 +1748,7 @@ namespace ZenroTra
                 {
                     keyvalue = Marshal.StringToHGlobalAnsi(DPK);
                     iRetVal = Sunyard_loadKey(2, keyvalue);
+                    Marshal.FreeHGlobal(keyvalue);
                     if (iRetVal != 1)
                     {
                         return "0";
@@ -1743,6 +1758,7 @@ namespace ZenroTra
                 {
                     keyvalue = Marshal.StringToHGlobalAnsi(PPK);
                     iRetVal = Sunyard_loadKey(3, keyvalue);
+                    Marshal.FreeHGlobal(keyvalue);
                     if (iRetVal != 1)
                     {
                         return "0";
@@ -1765,6 +1781,7 @@ namespace ZenroTra
                         det_str = strdet[1].Substring(strdet[1].Length - 8, 8);
                     }
                 }
+                Marshal.FreeHGlobal(deli_1);
 
                 if (hsmmode == "3")
                 {
@@ -1881,6 +1898,10 @@ namespace ZenroTra
                 log.CreateLogFile("Func_getcardinfo:  ERR  : [" + ex.Message + "]");
                 return "Error:-106";
             }
+            finally
+            {
+                Marshal.FreeHGlobal(plainData);
+            }
         }
 
         /// <summary>
@@ -1949,6 +1970,10 @@ namespace ZenroTra
                 log.CreateLogFile("Func_loadkey   : ERR  : [" + ex.Message + "]");
                 return "0";
             }
+            finally
+            {
+                Marshal.FreeHGlobal(keyvalue);
+            }
             return "1";
         }
 
@@ -1973,6 +1998,7 @@ namespace ZenroTra
                         return "Error:-110";
                     }
                 }
+                else { return "Error:-110"; }
             }
             if (DPK != "#")
             {
@@ -1983,6 +2009,7 @@ namespace ZenroTra
                         return "Error:-110";
                     }
                 }
+                else { return "Error:-110"; }
             }
             string devname = null;
             string com_port = readPortName(ref devname);
@@ -2067,9 +2094,9 @@ namespace ZenroTra
                 {
                     return res_msg;
                 }
-                else if (res_msg.Substring(0, 1) == "0")
+                else if (res_msg.Substring(3, 1) == "0")
                 {
-                    return "Error:-" + res_msg.Substring(1, 3);
+                    return "Error:-" + res_msg.Substring(4, 3);
                 }
                 else if (Convert.ToInt32(res_msg.Substring(0, 3)) < 48)
                 {
@@ -2155,7 +2182,7 @@ namespace ZenroTra
                     }
                     if (DPK != "#")
                     {
-                        res_msg = pax_load_key("2", PPK);
+                        res_msg = pax_load_key("2", DPK);
                         if (res_msg == "0")
                         {
                             return res_msg;
@@ -2186,7 +2213,7 @@ namespace ZenroTra
                         else if (icc.iccDetect((byte)0x00))
                         {
                             // An inserted chip card ends the wait but leaves bflag false, so the
-                            // method reaches the final "1" with no card data.
+                            // method reaches the final "0", which ChangePin reports as -104.
                             bflag = false;
                             detected = true;
                             break;
@@ -2195,6 +2222,8 @@ namespace ZenroTra
                         mi = Convert.ToUInt32(DateTime.Now.Millisecond);
                         ml = Convert.ToUInt32(DateTime.Now.Second);
                         ji_end_time = Convert.ToUInt32(DateTime.Now.Hour);
+                        // Past midnight the hour counts on from 24.
+                        if (ji_end_time < jh) ji_end_time += 24;
                         mj = Convert.ToUInt32(DateTime.Now.Minute);
                     }
                     while ((((ji_end_time * 3600 * 1000) + (mj * 60 * 1000) + (ml * 1000) + mi) < ji_start_time));
@@ -2205,21 +2234,24 @@ namespace ZenroTra
                     ui.scrCls();
                     if (bflag == true)
                     {
+                        name = expdt = cardno = track2data = msk_pan = null;
                         if (hsmmode == "0" || hsmmode == "2") //CLEAR
                         {
                             track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, (byte)3);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_clr.track1.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_clr.track1?.Length);
                             if (track_clr.track1 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 1 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track1 = Encoding.ASCII.GetString(track_clr.track1);
                             track1 = track1.Substring(1);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track_clr.track2.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track_clr.track2?.Length);
                             if (track_clr.track2 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track2 = BitConverter.ToString(track_clr.track2).Replace("-", "");
@@ -2255,18 +2287,20 @@ namespace ZenroTra
                         if (hsmmode == "1") // MSK
                         {
                             track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, (byte)3);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_bcd.track1.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_bcd.track1?.Length);
                             if (track_bcd.track1 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 1 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track1 = Encoding.ASCII.GetString(track_bcd.track1);
                             track1 = track1.Substring(1);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track_bcd.track2.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track_bcd.track2?.Length);
                             if (track_bcd.track2 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track2 = BitConverter.ToString(track_bcd.track2).Replace("-", "");
@@ -2287,18 +2321,20 @@ namespace ZenroTra
                         if (hsmmode == "3") //DUKPT
                         {
                             track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, (byte)3);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track.track1.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track.track1?.Length);
                             if (track.track1 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 1 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track1 = Encoding.ASCII.GetString(track.track1);
                             track1 = track1.Substring(1);
-                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track.track2.Length);
+                            log.CreateLogFile("pax_ChangePin:  INFO : Track 2 len" + track.track2?.Length);
                             if (track.track2 == null)
                             {
                                 log.CreateLogFile("pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
                             track2 = BitConverter.ToString(track.track2).Replace("-", "");
@@ -2352,6 +2388,7 @@ namespace ZenroTra
                             }
                         }
                     }
+                    mag.magClose();
                 }
                 else
                 {
@@ -2439,7 +2476,7 @@ namespace ZenroTra
                 mag.magClose();
                 return "Error:-103";
             }
-            return "1";
+            return "0";
         }
 
         /// <summary>
@@ -2461,13 +2498,13 @@ namespace ZenroTra
         public string checkLRC(string response)
         {
             string ucCalculateLRC = null;
-            string ucGivenLRC = response.Substring(response.Length - 1, 1);
+            string ucGivenLRC = response.Substring(response.Length - 2, 2);
             // The LRC covers the response from index 2 up to but excluding the last 3 characters,
-            // and is compared with the last character only.
+            // and is compared with the last two characters.
             ucCalculateLRC = ucGetLRC(response.Substring(2, response.Length - 5));
             if (ucGivenLRC != ucCalculateLRC)
             {
-                response = "0";
+                return "0";
             }
             return "1";
         }

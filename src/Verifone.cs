@@ -377,6 +377,7 @@ namespace ZenroTra
                     if (result == 1)
                     {
                         ver_str = Marshal.PtrToStringAnsi(pVersion);
+                        Marshal.FreeHGlobal(pVersion);
                         // The version is characters 1-4 of the third '-'-separated field. Example:
                         // "AB-CD-V1234X" gives "1234". Fewer than three fields, or a third field
                         // under five characters, throws and ends in "".
@@ -387,6 +388,7 @@ namespace ZenroTra
                     }
                     else
                     {
+                        Marshal.FreeHGlobal(pVersion);
                         log.Error(": DLL V." + dll_version + @":getVersion     :  ERR  : Device Closed");
                         return "Error:-100";
                     }
@@ -575,13 +577,13 @@ namespace ZenroTra
                         if (vallen == 9)
                         {
 
-                            resLen = resMsg.Substring(5, 4);
+                            resLen = resMsg.Substring(4, 4);
 
-                            e_code = resMsg.Substring(9, 1);
+                            e_code = resMsg.Substring(8, 1);
 
                             if (e_code == "1")
                             {
-                                rom_resp = resLen + resMsg.Substring(1, 9) + "|" + resMsg.Substring(10, Convert.ToInt32(resLen));
+                                rom_resp = resLen + resMsg.Substring(0, 9) + "|" + resMsg.Substring(10, Convert.ToInt32(resLen));
                                 return rom_resp;
                             }
                             else if (e_code == "0")
@@ -1374,7 +1376,8 @@ namespace ZenroTra
                     {
                         resMsg = form_Req_Msg("4", "", "");
                     }
-                    if (resMsg == "0")
+                    // A device error comes back from form_Req_Msg as "Error:-nnn".
+                    if (resMsg == "0" || resMsg.StartsWith("Error"))
                     {
 
                         return "Error:-100";
@@ -1568,6 +1571,7 @@ namespace ZenroTra
                     if (result == 1)
                     {
                         det_str = Marshal.PtrToStringAnsi(dev_det);
+                        Marshal.FreeHGlobal(dev_det);
                         // The second '|' field is brought to 8 characters. Shorter values are
                         // left-padded with '0' and longer ones keep their last 8. Example: "12345"
                         // gives "00012345" and "AB123456789" gives "23456789".
@@ -1585,6 +1589,7 @@ namespace ZenroTra
                     }
                     else
                     {
+                        Marshal.FreeHGlobal(dev_det);
                         log.Error(": DLL V." + dll_version + @":getDetails     :  ERR  : Device Closed");
                         return "Error:-101";
                     }
@@ -1895,6 +1900,8 @@ namespace ZenroTra
                     msCurrent = Convert.ToUInt32(System.DateTime.Now.Millisecond);
                     stCurrent = Convert.ToUInt32(System.DateTime.Now.Second);
                     hrCurrent = Convert.ToUInt32(System.DateTime.Now.Hour);
+                    // Past midnight the hour counts on from 24.
+                    if (hrCurrent < hrStart) hrCurrent += 24;
                     mnCurrent = Convert.ToUInt32(System.DateTime.Now.Minute);
 
                     msEndOp = (hrCurrent * 3600 * 1000) + (mnCurrent * 60 * 1000) + (stCurrent * 1000) + msCurrent;
@@ -1910,17 +1917,19 @@ namespace ZenroTra
                 ui.scrCls();
                 if (stat)
                 {
+                    name = expdt = cardno = track2data = msk_pan = null;
                     // Modes "0" and "2" read the tracks in clear. Mode "2" differs only in
                     // base64-encoding the track 2 text.
                     if (hsmmode == "0" || hsmmode == "2")
                     {
                         track_clr = mag.magRead(EncryptionMode.CLEAR, 3);
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track_clr.track1.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track_clr.track1?.Length);
                         if (track_clr.track1 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 1 is Empty");
 
+                            mag.magClose();
                             return "0";
                         }
 
@@ -1932,10 +1941,11 @@ namespace ZenroTra
 
 
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track_clr.track2.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track_clr.track2?.Length);
                         if (track_clr.track2 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
 
@@ -1968,8 +1978,8 @@ namespace ZenroTra
                         // The fields are used only if track 1 has at least 45 characters and track
                         // 2 at least 21. Track 1 gives the name (first 25 characters of field 1)
                         // and the expiry (first 4 of field 2). Track 2 gives the PAN before '='.
-                        // These are instance fields, so when a check fails they keep the values of
-                        // the previous read.
+                        // These instance fields are cleared above, so when a check fails no value
+                        // of the previous read is left in them.
                         if (Track1_data.Length >= 45 && (combString.Length >= 21))
                         {
 
@@ -2000,11 +2010,12 @@ namespace ZenroTra
                         // track 2 stays a hex string and the PAN comes from track 1.
                         track_bcd = mag.magRead(EncryptionMode.SENCORD_ZONE, 3);
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track_bcd.track1.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track_bcd.track1?.Length);
                         if (track_bcd.track1 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 1 is Empty");
 
+                            mag.magClose();
                             return "0";
                         }
 
@@ -2014,10 +2025,11 @@ namespace ZenroTra
 
 
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track_bcd.track2.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track_bcd.track2?.Length);
                         if (track_bcd.track2 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
 
@@ -2062,11 +2074,12 @@ namespace ZenroTra
 
                         track = mag.magRead(EncryptionMode.PEDECRYPT, 3);
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track.track1.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 1 len" + track.track1?.Length);
                         if (track.track1 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 1 is Empty");
 
+                            mag.magClose();
                             return "0";
                         }
 
@@ -2077,10 +2090,11 @@ namespace ZenroTra
 
 
 
-                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track.track2.Length);
+                        log.Info(": DLL V." + dll_version + @":pax_getcardinfo:  INFO : Track 2 len" + track.track2?.Length);
                         if (track.track2 == null)
                         {
                             log.Error(": DLL V." + dll_version + @":pax_getcardinfo:  ERR  : Track 2 is Empty");
+                            mag.magClose();
                             return "0";
                         }
 
@@ -2213,8 +2227,8 @@ namespace ZenroTra
             // Reads a chip card through the PAX EMV kernel. Applications are registered, the
             // terminal parameters set, then an application is selected and its data read. Returns
             // "1|GET|PAN|expiry|track2|name", plus the PIN block when PinFlag is false. A non-zero
-            // selection result is only logged, and the method then returns "1". Only EMV and
-            // magnetic-reader exceptions are caught; any other exception reaches the caller.
+            // selection result is logged and returns "Error:-106", as an EMV error does. Only EMV
+            // and magnetic-reader exceptions are caught; any other exception reaches the caller.
             BasicConfigurator.Configure();
 
             ILog log = LogManager.GetLogger(typeof(Verifone));
@@ -2240,7 +2254,7 @@ namespace ZenroTra
                 Array.Copy(Encoding.ASCII.GetBytes("american"), 0, application2.AppName, 0, Encoding.ASCII.GetBytes("american").Length);
                 byte[] aid2 = new byte[] { 0xA0, 0x00, 0x00, 0x00, 0x25, 0x01 };
                 Array.Copy(aid2, 0, application2.AID, 0, aid2.Length);
-                application2.AidLen = 7;
+                application2.AidLen = 6;
                 application2.FloorLimit = 100000;
                 application2.Threshold = 50000;
 
@@ -2486,7 +2500,7 @@ namespace ZenroTra
                 mag.magClose();
                 return "Error:-103";
             }
-            return "1";
+            return "Error:-106";
 
         }
 
@@ -2630,9 +2644,11 @@ namespace ZenroTra
                             return "Error:-110";
                         }
 
-                        if (resMsg.Substring(0, 1) == "0")
+                        // The payload's result code follows the three-digit length; "0" carries a
+                        // three-digit error code after it.
+                        if (resMsg.Substring(3, 1) == "0")
                         {
-                            return "Error:-" + resMsg.Substring(1, 3);
+                            return "Error:-" + resMsg.Substring(4, 3);
                         }
                         // The reply must declare at least 48 characters.
                         if (Convert.ToInt32(resMsg.Substring(0, 3)) < 48)
@@ -2786,7 +2802,7 @@ namespace ZenroTra
                     // Example: keyType "0" and a 32-digit key give 33 data characters and length
                     // field "033".
                     reqMsg = form_Req_Msg("6", keyType, keyValue);
-                    if (reqMsg == "0")
+                    if (reqMsg == "0" || reqMsg.StartsWith("Error"))
                     {
                         return "Error:-105";
                     }
@@ -3248,9 +3264,10 @@ namespace ZenroTra
         public byte[] BCDConvertion(string asciiArr, ref int intRes)
         {
 
-            // Packs a string two characters per byte, with intRes reporting the bytes written. 'D'
-            // and '=' are recognised only as the first character of a pair, and a trailing odd
-            // character is not read. Any exception yields a single zero byte with intRes 0.
+            // Packs a string of digits and hex letters A-F two characters per byte, with intRes
+            // reporting the bytes written. '=' is recognised only as the first character of a pair
+            // (as 6), and a trailing odd character is not read. Any exception yields a single zero
+            // byte with intRes 0.
             BasicConfigurator.Configure();
 
             ILog log = LogManager.GetLogger(typeof(Verifone));
@@ -3285,16 +3302,16 @@ namespace ZenroTra
 
                     else
                     {
-                        if ((Convert.ToInt32(curValue) > 47) & (Convert.ToInt32(curValue) < 58))
+                        if ((Convert.ToInt32(curValue[0]) > 47) & (Convert.ToInt32(curValue[0]) < 58))
                         {
-                            int v = Convert.ToInt32(curValue) - 48;
+                            int v = Convert.ToInt32(curValue[0]) - 48;
                             curValue = Convert.ToString(v);
 
 
                         }
-                        else if ((Convert.ToInt32(curValue) >= 65) & (Convert.ToInt32(curValue) <= 70))
+                        else if ((Convert.ToInt32(curValue[0]) >= 65) & (Convert.ToInt32(curValue[0]) <= 70))
                         {
-                            int v = Convert.ToInt32(curValue) - 55;
+                            int v = Convert.ToInt32(curValue[0]) - 55;
                             curValue = Convert.ToString(v);
                         }
 
@@ -3305,14 +3322,14 @@ namespace ZenroTra
 
 
                     curValue = asciiArr.Substring(i + 1, 1);
-                    if ((Convert.ToInt32(curValue) > 47) & (Convert.ToInt32(curValue) < 58))
+                    if ((Convert.ToInt32(curValue[0]) > 47) & (Convert.ToInt32(curValue[0]) < 58))
                     {
-                        int v = Convert.ToInt32(curValue) - 48;
+                        int v = Convert.ToInt32(curValue[0]) - 48;
                         curValue = Convert.ToString(v);
                     }
-                    else if ((Convert.ToInt32(curValue) >= 65) & (Convert.ToInt32(curValue) <= 70))
+                    else if ((Convert.ToInt32(curValue[0]) >= 65) & (Convert.ToInt32(curValue[0]) <= 70))
                     {
-                        int v = Convert.ToInt32(curValue) - 55;
+                        int v = Convert.ToInt32(curValue[0]) - 55;
                         curValue = Convert.ToString(v);
                     }
                     g_value1 = Convert.ToInt16(curValue);
@@ -3881,6 +3898,7 @@ namespace ZenroTra
                     else
                         det_str = values1[1].Substring(values1[1].Length - 8, 8);
                 }
+                Marshal.FreeHGlobal(pdev);
 
                 if (hsmmode == "3")
                 {
@@ -4029,6 +4047,12 @@ namespace ZenroTra
                 log.Error(": DLL V." + dll_version + @":Func_getcardinfo:  ERR  : [" + ex.Message.ToString() + "]");
                 return "Error:-106";
             }
+            finally
+            {
+                Marshal.FreeHGlobal(cardinfo);
+                Marshal.FreeHGlobal(FDkey);
+                Marshal.FreeHGlobal(dev_det);
+            }
         }
         //=======Sunyard- Func_loadkey==
         public string Func_loadkey(string keyType, string keyValue)
@@ -4107,6 +4131,10 @@ namespace ZenroTra
             {
                 log.Error(": DLL V." + dll_version + @":Func_loadkey   : ERR  : [" + ex.Message.ToString() + "]");
                 return "0";
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(kval);
             }
             return "1";
         }
@@ -4262,9 +4290,9 @@ namespace ZenroTra
                         {
                             return reqMsg;
                         }
-                        if (reqMsg.Substring(0, 1) == "0")
+                        if (reqMsg.Substring(3, 1) == "0")
                         {
-                            return "Error:-" + reqMsg.Substring(1, 3);
+                            return "Error:-" + reqMsg.Substring(4, 3);
                         }
                         if (Convert.ToInt32(reqMsg.Substring(0, 3)) < 48)
                         {
@@ -4422,6 +4450,8 @@ namespace ZenroTra
                         msCurrent = Convert.ToUInt32(System.DateTime.Now.Millisecond);
                         stCurrent = Convert.ToUInt32(System.DateTime.Now.Second);
                         hrCurrent = Convert.ToUInt32(System.DateTime.Now.Hour);
+                        // Past midnight the hour counts on from 24.
+                        if (hrCurrent < hrStart) hrCurrent += 24;
                         mnCurrent = Convert.ToUInt32(System.DateTime.Now.Minute);
 
                         msEndOp = (hrCurrent * 3600 * 1000) + (mnCurrent * 60 * 1000) + (stCurrent * 1000) + msCurrent;
@@ -4437,15 +4467,17 @@ namespace ZenroTra
                     ui.scrCls();
                     if (stat)
                     {
+                        name = expdt = cardno = track2data = msk_pan = null;
                         if (hsmmode == "0" || hsmmode == "2")
                         {
                             track_clr = mag.magRead(EncryptionMode.CLEAR, 3);
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track_clr.track1.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track_clr.track1?.Length);
                             if (track_clr.track1 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 1 is Empty");
 
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4456,10 +4488,11 @@ namespace ZenroTra
 
 
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track_clr.track2.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track_clr.track2?.Length);
                             if (track_clr.track2 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4513,11 +4546,12 @@ namespace ZenroTra
 
                             track_bcd = mag.magRead(EncryptionMode.SENCORD_ZONE, 3);
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track_bcd.track1.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track_bcd.track1?.Length);
                             if (track_bcd.track1 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 1 is Empty");
 
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4527,10 +4561,11 @@ namespace ZenroTra
 
 
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track_bcd.track2.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track_bcd.track2?.Length);
                             if (track_bcd.track2 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4573,11 +4608,12 @@ namespace ZenroTra
 
                             track = mag.magRead(EncryptionMode.PEDECRYPT, 3);
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track.track1.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 1 len" + track.track1?.Length);
                             if (track.track1 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 1 is Empty");
 
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4588,10 +4624,11 @@ namespace ZenroTra
 
 
 
-                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track.track2.Length);
+                            log.Info(": DLL V." + dll_version + @":pax_ChangePin:  INFO : Track 2 len" + track.track2?.Length);
                             if (track.track2 == null)
                             {
                                 log.Error(": DLL V." + dll_version + @":pax_ChangePin:  ERR  : Track 2 is Empty");
+                                mag.magClose();
                                 return "0";
                             }
 
@@ -4675,6 +4712,7 @@ namespace ZenroTra
                         }
 
                     }
+                    mag.magClose();
 
                 }
                 else
@@ -4783,8 +4821,8 @@ namespace ZenroTra
 
 
             // Reached when no card was swiped, when Pin_flag is not "0", "2" or "3", or after the
-            // generic handlers.
-            return "1";
+            // generic handlers: "0", which ChangePin reports as "Error:-104".
+            return "0";
 
         }
 
@@ -4854,15 +4892,15 @@ namespace ZenroTra
 
                 string skLRC = null;
                 string receivedLRC = null;
-                receivedLRC = response.Substring(response.Length - 1, 1);
+                receivedLRC = response.Substring(response.Length - 2, 2);
 
                 // The sum covers Length - 5 characters starting at index 2; a 12-character
-                // response sums characters 2 to 8.
+                // response sums characters 2 to 8. It is compared with the last two characters.
                 skLRC = ucGetLRC(response.Substring(2, response.Length - 5));
 
                 if (receivedLRC != skLRC)
                 {
-                    response = "0";
+                    return "0";
                 }
                 return "1";
             }

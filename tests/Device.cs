@@ -14,7 +14,7 @@ namespace ZenroTra.Tests
     static class Device
     {
         public const string Key = "0123456789ABCDEFFEDCBA9876543210";
-        public const string Pan = "4111111111111111";
+        public const string Pan = "4111111111111111", ShortPan = "5555555555554444";
         public const string Track2 = "4111111111111111=25121010000000000000";
         public const string Name = "CARDHOLDER/TEST           ";
         /// <summary>ISO 9564 format 0 blocks of PINs 1234, 1111 and 2222 for Pan, worked by hand.</summary>
@@ -36,6 +36,10 @@ namespace ZenroTra.Tests
         }
 
         public static void RemoveCard() => File.Delete("card.txt");
+
+        /// <summary>Puts in the reader another card, whose name and tracks are short.</summary>
+        public static void InsertShortCard() =>
+            File.WriteAllText("card.txt", "track1=B" + ShortPan + "^A/B^2512101\ntrack2=" + ShortPan + "=2512\npin=1234\n");
 
         public static string Decrypt(string block, string key)
         {

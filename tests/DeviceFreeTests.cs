@@ -36,15 +36,15 @@ namespace ZenroTra.Tests
             int n = 0;
             Assert.Equal(new byte[] { 0x41, 0x11, 0xD1, 0x62 }, v.BCDConvertion("4111D1=25", ref n));
             Assert.Equal(4, n);
-            Assert.Equal(new byte[] { 0 }, v.BCDConvertion("4A", ref n));
-            Assert.Equal(0, n);
+            Assert.Equal(new byte[] { 0x4A }, v.BCDConvertion("4A", ref n));
+            Assert.Equal(1, n);
         }
 
         [Fact]
         public void CheckLrcOfAFrameAndOfOneTooShort()
         {
             Verifone v = Plug("");
-            Assert.Equal("1", v.checkLRC("\u00020705002" + "1A\u0003X"));
+            Assert.Equal("1", v.checkLRC("\u00020705002" + "1A\u0003A0"));
             Assert.Equal("0", v.checkLRC("\u0002X"));
         }
 
@@ -52,11 +52,16 @@ namespace ZenroTra.Tests
         public void CreateLogFileWritesTheDaysLog()
         {
             Plug("");
+            // As in a process where no Verifone has configured log4net yet.
+            log4net.LogManager.ResetConfiguration();
             string message = "test line " + Guid.NewGuid();
             new Logger().CreateLogFile(message);
+            int appenders = log4net.LogManager.GetRepository().GetAppenders().Length;
+            new Logger().CreateLogFile(message);
+            Assert.Equal(appenders, log4net.LogManager.GetRepository().GetAppenders().Length);
             string path = "C:/OBDAVIOKioskPinpad/Dll_Logs/OBDAVIOKioskPinpad_" + DateTime.Now.ToString("ddMMyyyy") + ".log";
             using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            Assert.Contains(": DLL V.4.8:" + message, reader.ReadToEnd());
+            Assert.Equal(2, reader.ReadToEnd().Split(": DLL V.4.8:" + message).Length - 1);
         }
     }
 }

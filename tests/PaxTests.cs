@@ -57,6 +57,10 @@ namespace ZenroTra.Tests
             string[] masked = v.getCardInfo("1", Key, "#").Split('|');
             Assert.Equal("411111XXXXXX1111", masked[2]);
             Assert.Equal(Block1234, Decrypt(masked[6], Key));
+
+            // A card too short to read gives none of the previous card's data.
+            InsertShortCard();
+            Assert.Equal("Error:-102", v.getCardInfo("0", Key, "#"));
         }
 
         [Fact]
@@ -77,9 +81,19 @@ namespace ZenroTra.Tests
         }
 
         [Fact]
+        public void ChangePinWithNoCardSwipedFails()
+        {
+            Verifone v = Plug(Pax);
+            RemoveCard();
+            Assert.Equal("Error:-104", v.ChangePin("0", Key, "#", "3"));
+        }
+
+        [Fact]
         public void PaxEmvReadsTheChipWithoutAPin()
         {
             Assert.Equal("1|GET|" + Pan + "|2512|" + Track2 + "|" + Name, Plug(Pax).PAX_emv("0", true));
+            // An application whose id is six bytes long.
+            Assert.Equal("1|GET|" + Pan + "|2512|" + Track2 + "|" + Name, Plug(Pax, aid: "A00000002501").PAX_emv("0", true));
         }
 
         [Fact]
@@ -93,9 +107,9 @@ namespace ZenroTra.Tests
         }
 
         [Fact]
-        public void PaxEmvGivesOneWhenNoAddedApplicationIsOnTheCard()
+        public void PaxEmvFailsWhenNoAddedApplicationIsOnTheCard()
         {
-            Assert.Equal("1", Plug(Pax, aid: "A0000000651010").PAX_emv("0", true));
+            Assert.Equal("Error:-106", Plug(Pax, aid: "A0000000651010").PAX_emv("0", true));
         }
 
         [Fact]

@@ -98,6 +98,9 @@ namespace ZenroTra.Tests
             AssertCardRecord(v.getCardInfo("0", "#", "#"), Pan, Track2, Block1234);
             AssertCardRecord(v.getCardInfo("1", "#", "#"), "411111XXXXXX1111", Track2, Block1234);
             AssertCardRecord(v.getCardInfo("2", "#", "#"), Pan, Convert.ToBase64String(Encoding.UTF8.GetBytes(Track2)), Block1234);
+            // A record under 100 characters: its length starts with a zero.
+            InsertShortCard();
+            Assert.StartsWith("1|GET|" + ShortPan + "|2512|" + ShortPan + "=2512|A/B|", v.getCardInfo("0", "#", "#"));
         }
 
         [Fact]
@@ -121,6 +124,8 @@ namespace ZenroTra.Tests
             string base64 = v.ChangePin("2", "#", "#", "2");
             Assert.EndsWith("|", base64);
             AssertCardRecord(base64.TrimEnd('|'), Pan, Convert.ToBase64String(Encoding.UTF8.GetBytes(Track2)), Block1234);
+            InsertShortCard();
+            Assert.StartsWith("1|GET|" + ShortPan + "|2512|" + ShortPan + "=2512|A/B|", v.ChangePin("0", "#", "#", "0"));
         }
 
         [Fact]
