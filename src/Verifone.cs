@@ -53,7 +53,7 @@ namespace ZenroTra
         string msk_pan;
         string Sagem_resp;
         Regex validate;
-        string strsrcftp;
+        string pinpadFolder;
         //-------------------------Code Specific to Sunyard Pinpad SDK-------------------------
 
         [DllImport("CardPinAPI.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -91,7 +91,7 @@ namespace ZenroTra
             // Accepts only hex digits and whitespace. Key arguments are matched against it before
             // their length is checked.
             validate = new Regex("^[a-fA-F0-9\\s]+$");
-            strsrcftp = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar;
+            pinpadFolder = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar;
 
             // log4net is configured from the file only once per process. A missing file throws
             // FileLoadException, so no instance is created.
@@ -136,8 +136,8 @@ namespace ZenroTra
 
             try
             {
-                string loca = null;
-                string PAX_PORT = readPortName(ref loca);
+                string devname = null;
+                string PAX_PORT = readPortName(ref devname);
 
                 cfg = ConfigManager.getInstance();
 
@@ -201,7 +201,7 @@ namespace ZenroTra
         {
             BasicConfigurator.Configure();
             ILog log = LogManager.GetLogger(typeof(Verifone));
-            string ret, reqMsg, resMsg, infpath, o_file, por;
+            string ret, reqMsg, resMsg, infpath, o_file, devname;
             try
             {
                 reqMsg = null;
@@ -210,7 +210,7 @@ namespace ZenroTra
 
                 log.Info(": DLL V." + dll_version + @":PrintReceipt     :  INFO : Entered ##########---");
 
-                por = null;
+                devname = null;
                 o_file = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad.log";
                 // Both the log file and the cached port file are removed, so the port is searched
                 // again from scratch.
@@ -225,7 +225,7 @@ namespace ZenroTra
                     File.Delete(infpath);
                 }
 
-                string PORT = readPortName(ref por);
+                string PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":PrintReceipt     :  INFO : Port-" + PORT);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
@@ -331,10 +331,10 @@ namespace ZenroTra
             {
                 
 
-                string reqMsg, resMsg, infpath, o_file, por;
+                string reqMsg, resMsg, infpath, o_file, devname;
 
 
-                por = null;
+                devname = null;
                 reqMsg = null;
                 resMsg = null;
                  o_file = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad.log";
@@ -344,7 +344,7 @@ namespace ZenroTra
                 }
                 log.Info(": DLL V." + dll_version + @":getVersion     :  INFO : Entered ##########---");
 
-                string PORT = readPortName(ref por);
+                string PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":getVersion     :  INFO : Port-" + PORT);
 
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
@@ -353,7 +353,7 @@ namespace ZenroTra
                 }
 
                 // PAX is configured again on every call before the PED is queried.
-                if (por == "PAX")
+                if (devname == "PAX")
                 {
                     config_Pax();
                     string p_ver = ped.pedGetVer();
@@ -367,7 +367,7 @@ namespace ZenroTra
                         return "Error:-100";
                     }
                 }
-                else if (por == "SUNYARD" & PORT == "1")
+                else if (devname == "SUNYARD" & PORT == "1")
                 {
                     //-------------------------Code Specific to Sunyard Pinpad SDK
                     IntPtr pVersion = IntPtr.Zero;
@@ -794,9 +794,9 @@ namespace ZenroTra
                 File.Delete(o_file);
             }
 
-            string trandata, por, PORT;
+            string trandata, devname, PORT;
             trandata = "";
-            por = "";
+            devname = "";
             PORT = "";
 
             try
@@ -815,7 +815,7 @@ namespace ZenroTra
 
 
 
-                PORT = readPortName(ref por);
+                PORT = readPortName(ref devname);
 
 
 
@@ -891,7 +891,7 @@ namespace ZenroTra
 
                 // Only VX 520 and VX 805 replies are reshaped here; replies from other devices
                 // pass through unchanged.
-                if (por == "VX 520" || por == "VX 805")
+                if (devname == "VX 520" || devname == "VX 805")
                 {
                     int val_flag=0;
                     string[] respdat = trandata.Split('|');
@@ -1078,9 +1078,9 @@ namespace ZenroTra
                 {
                     File.Delete(o_file);
                 }
-                string por, PORT;
-                por = null;
-                PORT = readPortName(ref por);
+                string devname, PORT;
+                devname = null;
+                PORT = readPortName(ref devname);
                 string cd_data = "";
                 string pu_data = "";
 
@@ -1300,10 +1300,10 @@ namespace ZenroTra
 
             ILog log = LogManager.GetLogger(typeof(Verifone));
 
-            string reqMsg, resMsg, infpath, o_file, por;
+            string reqMsg, resMsg, infpath, o_file, devname;
             try
             {
-                por = null;
+                devname = null;
                 reqMsg = null;
                 resMsg = null;
                  o_file = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad.log";
@@ -1320,7 +1320,7 @@ namespace ZenroTra
                 {
                     File.Delete(infpath);
                 }
-                string PORT = readPortName(ref por);
+                string PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":Initialize     :  INFO : Port-" + PORT);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
@@ -1328,7 +1328,7 @@ namespace ZenroTra
                     return "Error:-100";
                 }
 
-                if (por == "PAX")
+                if (devname == "PAX")
                 {
                     config_Pax();
                     string p_ver = baseSystem.readSN();
@@ -1343,7 +1343,7 @@ namespace ZenroTra
                         return "Error:-100";
                     }
                 }
-                else if (por == "SUNYARD" & PORT == "1")
+                else if (devname == "SUNYARD" & PORT == "1")
                 {
                     //-------------------------Code Specific to Sunyard Pinpad SDK
                     int result = Sunyard_initialize();
@@ -1363,7 +1363,7 @@ namespace ZenroTra
                 {
                     // A Sagem reply captured during that probe is reused when longer than 10
                     // characters, so the device receives one type "4" request instead of two.
-                    if (por == "SAGEM" & Sagem_resp!=string.Empty)
+                    if (devname == "SAGEM" & Sagem_resp!=string.Empty)
                     {
                         if (Sagem_resp.Length > 10)
                         {
@@ -1444,23 +1444,23 @@ namespace ZenroTra
                 }
 
                 reqMsg = null;
-                string por, PORT;
-                por = null;
-                PORT = readPortName(ref por);
+                string devname, PORT;
+                devname = null;
+                PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":SetTimeout     :  INFO : Port-" + PORT);
                 if (!(string.IsNullOrEmpty(PORT) | PORT == "0"))
                 {
-                    if (por == "PAX")
+                    if (devname == "PAX")
                     {
                         reqMsg = "1";
                     }
-                    else if (por == "SUNYARD" & PORT == "1")
+                    else if (devname == "SUNYARD" & PORT == "1")
                     {
                         //-------------------------Code Specific to Sunyard Pinpad SDK
                         reqMsg = "1";
                         //-------------------------Code Specific to Sunyard Pinpad SDK
                     }
-                    else if (por == "Sagem" || por == "SAGEM")
+                    else if (devname == "Sagem" || devname == "SAGEM")
                     {
                         reqMsg = "1";
                     }
@@ -1530,14 +1530,14 @@ namespace ZenroTra
                 {
                     File.Delete(o_file);
                 }
-                string por = null;
-                string PORT = readPortName(ref por);
+                string devname = null;
+                string PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":getDetails     :  INFO : Port-" + PORT);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
                     return "Error:-101";
                 }
-                if (por == "PAX")
+                if (devname == "PAX")
                 {
 
 
@@ -1562,7 +1562,7 @@ namespace ZenroTra
                         return "Error:-101";
                     }
                 }
-                else if (por == "SUNYARD" & PORT == "1")
+                else if (devname == "SUNYARD" & PORT == "1")
                 {
                     //-------------------------Code Specific to Sunyard Pinpad SDK
                     IntPtr dev_det = IntPtr.Zero;
@@ -2573,15 +2573,15 @@ namespace ZenroTra
                     }
                 }
 
-                string por, PORT;
-                por = null;
-                PORT = readPortName(ref por);
+                string devname, PORT;
+                devname = null;
+                PORT = readPortName(ref devname);
                 log.Info(": DLL V." + dll_version + @":GetCardInfo    :  INFO : Port-" + PORT);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
                     return "Error:-108";
                 }
-                if (por == "PAX")
+                if (devname == "PAX")
                 {
 
 
@@ -2600,7 +2600,7 @@ namespace ZenroTra
                         return "Error:-108";
                     }
                 }
-                else if (por == "SUNYARD")
+                else if (devname == "SUNYARD")
                 {
                     //-------------------------Code Specific to Sunyard Pinpad SDK
                     if (hsm < 5)
@@ -2754,8 +2754,8 @@ namespace ZenroTra
                 {
                     File.Delete(path);
                 }
-                string loca = null;
-                string PORT = readPortName(ref loca);
+                string devname = null;
+                string PORT = readPortName(ref devname);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
                     return "Error:-105";
@@ -2773,7 +2773,7 @@ namespace ZenroTra
                     return "Error:-105";
                 }
 
-                if (loca == "PAX")
+                if (devname == "PAX")
                 {
                     config_Pax();
 
@@ -2785,7 +2785,7 @@ namespace ZenroTra
                     }
                     return "1";
                 }
-                else if (loca == "SUNYARD")
+                else if (devname == "SUNYARD")
                 {
                     //-------------------------Code Specific to Sunyard Pinpad SDK
                     reqMsg = Func_loadkey(keyType, keyValue);
@@ -3415,15 +3415,13 @@ namespace ZenroTra
                 File.Delete(path);
             }
 
-            string vx805Name = null;
+            string deviceName = null;
             string port_addr = null;
-            string name1 = null;
 
-            List<string> portList = new List<string>();
-            int found_name = 0;
+            int comIndex = 0;
             string origname = "";
             string infpath = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "pinpad.inf";
-            bool get_port_fg = false;
+            bool portFound = false;
             int errno = 0;
             try
             {
@@ -3433,67 +3431,65 @@ namespace ZenroTra
                 searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\"");
                 foreach (ManagementObject Mo in searcher.Get())
                 {
-                    vx805Name = (string)Mo.GetPropertyValue("Name") ?? string.Empty;
-                    name1 = (string)Mo.GetPropertyValue("Caption") ?? string.Empty;
 
-                    vx805Name = Mo.GetPropertyValue("Name").ToString();
+                    deviceName = Mo.GetPropertyValue("Name").ToString();
 
 
-                    string PORT = "COM";
+                    string comPrefix = "COM";
                   
                     // The tests run in this order and the first match ends the scan. A name
                     // containing "PAX" is therefore taken as PAX even if it also contains another
                     // vendor string. The tests are case-sensitive, which is why "SAGEM" and
                     // "Sagem" take separate branches.
-                    if ((vx805Name.IndexOf("PAX")) != -1)
+                    if ((deviceName.IndexOf("PAX")) != -1)
                     {
                         // The port is everything from "COM" to the end of the name, with trailing
                         // ')' removed. Example: "PAX Serial Device (COM7)" gives "COM7". A name
                         // without "COM" makes IndexOf return -1 and Substring throw, which ends in
                         // "0".
-                        found_name = vx805Name.IndexOf(PORT);
-                        port_addr = vx805Name.Substring(found_name, vx805Name.Length - found_name).TrimEnd(')');
+                        comIndex = deviceName.IndexOf(comPrefix);
+                        port_addr = deviceName.Substring(comIndex, deviceName.Length - comIndex).TrimEnd(')');
                         devname = "PAX";
 
                         log.Info(": DLL V." + dll_version + @":ReadPortName   :  INFO : PAX " + port_addr);
-                        get_port_fg = true;
+                        portFound = true;
 
                         break;
                     }
-                    else if ((vx805Name.IndexOf("Castles")) != -1)
+                    else if ((deviceName.IndexOf("Castles")) != -1)
                     {
-                        found_name = vx805Name.IndexOf(PORT);
-                        port_addr = vx805Name.Substring(found_name, vx805Name.Length - found_name).TrimEnd(')');
+                        comIndex = deviceName.IndexOf(comPrefix);
+                        port_addr = deviceName.Substring(comIndex, deviceName.Length - comIndex).TrimEnd(')');
                         devname = "CASTLES";
 
                         log.Info(": DLL V." + dll_version + @":ReadPortName   :  INFO : CASTLES " + port_addr);
-                        get_port_fg = true;
+                        portFound = true;
                         break;
                     }
-                    else if ((vx805Name.IndexOf("VX 805")) != -1)
+                    else if ((deviceName.IndexOf("VX 805")) != -1)
                     {
-                        found_name = vx805Name.IndexOf(PORT);
-                        port_addr = vx805Name.Substring(found_name, vx805Name.Length - found_name).TrimEnd(')');
+                        comIndex = deviceName.IndexOf(comPrefix);
+                        port_addr = deviceName.Substring(comIndex, deviceName.Length - comIndex).TrimEnd(')');
                         devname = "VX 805";
 
                         log.Info(": DLL V." + dll_version + @":ReadPortName   :  INFO : VX 805 " + port_addr);
-                        get_port_fg = true;
+                        portFound = true;
                         break;
                     }
-                    else if ((vx805Name.IndexOf("VX 520")) != -1)
+                    else if ((deviceName.IndexOf("VX 520")) != -1)
                     {
-                        found_name = vx805Name.IndexOf(PORT);
-                        port_addr = vx805Name.Substring(found_name, vx805Name.Length - found_name).TrimEnd(')');
+                        comIndex = deviceName.IndexOf(comPrefix);
+                        port_addr = deviceName.Substring(comIndex, deviceName.Length - comIndex).TrimEnd(')');
                         devname = "VX 520";
 
                         log.Info(": DLL V." + dll_version + @":ReadPortName   :  INFO : VX 520 " + port_addr);
-                        get_port_fg = true;
+                        portFound = true;
                         break;
                     }
 
 
                     //-------------------------Code Specific to Sunyard Pinpad SDK
-                    else if ((vx805Name.IndexOf("HID-compliant device") != -1) && errno == 0)
+                    else if ((deviceName.IndexOf("HID-compliant device") != -1) && errno == 0)
                     {
                         // Each HID-compliant entry triggers a native init. After one failure,
                         // errno stops further attempts for the rest of this scan. On success the
@@ -3512,23 +3508,23 @@ namespace ZenroTra
                         }
                     }
                     //-------------------------Code Specific to Sunyard Pinpad SDK
-                    else if ((vx805Name.IndexOf("SAGEM") != -1))
+                    else if ((deviceName.IndexOf("SAGEM") != -1))
                     {
                         // An upper-case "SAGEM" entry is taken only when its name contains a COM
                         // port; otherwise the scan moves on to the next entry.
-                        if ((vx805Name.IndexOf(PORT) != -1))
+                        if ((deviceName.IndexOf(comPrefix) != -1))
                         {
-                            found_name = vx805Name.IndexOf(PORT);
-                            port_addr = vx805Name.Substring(found_name, vx805Name.Length - found_name).TrimEnd(')');
+                            comIndex = deviceName.IndexOf(comPrefix);
+                            port_addr = deviceName.Substring(comIndex, deviceName.Length - comIndex).TrimEnd(')');
                             devname = "SAGEM";
 
                             log.Info(": DLL V." + dll_version + @":ReadPortName   :  INFO : SAGEM " + port_addr);
-                            get_port_fg = true;
+                            portFound = true;
                             break;
                         }
                     }
 
-                    else if ((vx805Name.IndexOf("Sagem") != -1))
+                    else if ((deviceName.IndexOf("Sagem") != -1))
                     {
                         // A mixed-case "Sagem" entry is resolved from the cached port file when
                         // that file exists, and otherwise by probing every serial port. Either way
@@ -3546,11 +3542,11 @@ namespace ZenroTra
                         {
                             try
                             {
-                                FileStream fsdbblock = new FileStream(infpath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                                StreamReader reader = new StreamReader(fsdbblock);
+                                FileStream stream = new FileStream(infpath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                                StreamReader reader = new StreamReader(stream);
                                 origname = reader.ReadLine();
                                 reader.Close();
-                                fsdbblock.Close();
+                                stream.Close();
 
 
                                 if (string.IsNullOrEmpty(origname))
@@ -3703,11 +3699,11 @@ namespace ZenroTra
                                                             port_addr = s;
                                                             devname = "SAGEM";
 
-                                                            FileStream fsdbblock = new FileStream(infpath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
-                                                            StreamWriter vwriter = new StreamWriter(fsdbblock);
-                                                            vwriter.WriteLine(port_addr);
-                                                            vwriter.Close();
-                                                            fsdbblock.Close();
+                                                            FileStream stream = new FileStream(infpath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                                                            StreamWriter writer = new StreamWriter(stream);
+                                                            writer.WriteLine(port_addr);
+                                                            writer.Close();
+                                                            stream.Close();
 
                                                             // The reply is stored in the shape form_Req_Msg
                                                             // returns: length plus payload, or "Error:-" plus a
@@ -3763,13 +3759,13 @@ namespace ZenroTra
                 }
                 // Only ports found through the vendor-name branches are cached here; the Sagem
                 // paths handle the file themselves.
-                if (get_port_fg == true)
+                if (portFound == true)
                 {
-                    FileStream fsdbblock = new FileStream(infpath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
-                    StreamWriter vwriter = new StreamWriter(fsdbblock);
-                    vwriter.WriteLine(port_addr);
-                    vwriter.Close();
-                    fsdbblock.Close();
+                    FileStream stream = new FileStream(infpath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                    StreamWriter writer = new StreamWriter(stream);
+                    writer.WriteLine(port_addr);
+                    writer.Close();
+                    stream.Close();
 
                     return port_addr;
                 }
@@ -4186,15 +4182,15 @@ namespace ZenroTra
                     }
                 }
 
-                string por, PORT_1;
-                por = null;
-                PORT_1 = readPortName(ref por);
-                if (string.IsNullOrEmpty(PORT_1) | PORT_1 == "0")
+                string devname, PORT;
+                devname = null;
+                PORT = readPortName(ref devname);
+                if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
                     return "Error:-100";
                 }
 
-                if (por == "PAX")
+                if (devname == "PAX")
                 {
                     if (hsm < 5)
                     {
