@@ -1828,7 +1828,7 @@ namespace ZenroTra
                 string value = null;
 
 
-                bool stat = false;
+                bool swiped = false;
                 uint msStart, msCurrent, msEndOp, stStart, stCurrent, hrStart, hrCurrent, mnStart, mnCurrent;
                 long ShortTimeout = 20000;
                 long endTime = Convert.ToInt64(System.DateTime.Now.Millisecond) + ShortTimeout;
@@ -1839,8 +1839,8 @@ namespace ZenroTra
                 serno = baseSystem.readSN();
                 ui.scrCls();
 
-                byte[] value1;
-                value1 = baseSystem.getTermInfo();
+                byte[] termInfo;
+                termInfo = baseSystem.getTermInfo();
 
                 if (PPK != "#")
                 {
@@ -1860,7 +1860,7 @@ namespace ZenroTra
 
 
                 //******** Card Swipe***********
-                if (value1[0] == 0x23)
+                if (termInfo[0] == 0x23)
                 {
                     // The prompt is shown only when the first terminal-info byte is 0x23; the wait
                     // below runs either way.
@@ -1884,11 +1884,11 @@ namespace ZenroTra
                 {
                     if (mag.magSwiped())
                     {
-                        stat = true;
+                        swiped = true;
                         break;
                     }
-                    // A chip card ends the wait with stat still false. The method then returns "0"
-                    // and does not read the chip here.
+                    // A chip card ends the wait with swiped still false. The method then returns
+                    // "0" and does not read the chip here.
                     if (icc.iccDetect(0x00))
                     {
                         break;
@@ -1915,7 +1915,7 @@ namespace ZenroTra
 
 
                 ui.scrCls();
-                if (stat)
+                if (swiped)
                 {
                     name = expdt = cardno = track2data = msk_pan = null;
                     // Modes "0" and "2" read the tracks in clear. Mode "2" differs only in
@@ -2336,20 +2336,19 @@ namespace ZenroTra
                     string cardno = "";
                     string expdt = "";
                     string tk2 = "";
-                    string tk1 = "";
+                    string holderName = "";
                     byte[] pin;
-                    string pinblock_key = "";
-                    DataWithEncryptionMode oCardTlv;
+                    string pinBlock = "";
 
                     if (Hsmmode == "0" || Hsmmode == "2")
                     {
                         // EMV tags used: 0x57 Track 2 Equivalent Data, 0x5A PAN, 0x5F20 cardholder
                         // name, 0x5F24 expiry date (YYMMDD). Modes "0" and "2" read all of them in
                         // clear. If tag 0x57 is absent, tk2 stays empty.
-                        DataWithEncryptionMode othr_tlv = emvManager.getTLVData(0x57, EncryptionMode.CLEAR, 3);
-                        if (othr_tlv != null)
+                        DataWithEncryptionMode track2Tlv = emvManager.getTLVData(0x57, EncryptionMode.CLEAR, 3);
+                        if (track2Tlv != null)
                         {
-                            tk2 = BitConverter.ToString(othr_tlv.data);
+                            tk2 = BitConverter.ToString(track2Tlv.data);
                             tk2 = tk2.Replace("-", "");
                             int NumberOfCharacters_track = tk2.Length;
 
@@ -2369,23 +2368,23 @@ namespace ZenroTra
                             tk2 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(tk2));
                         }
 
-                        oCardTlv = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
-                        cardno = BitConverter.ToString(oCardTlv.data);
+                        DataWithEncryptionMode panTlv = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
+                        cardno = BitConverter.ToString(panTlv.data);
                         cardno = cardno.Replace("-", "");
 
-                        DataWithEncryptionMode oTlv1 = emvManager.getTLVData(0x5F20, EncryptionMode.CLEAR, 3);
-                        tk1 = BitConverter.ToString(oTlv1.data);
-                        tk1 = tk1.Replace("-", "");
-                        byte[] raw = new byte[tk1.Length / 2];
+                        DataWithEncryptionMode nameTlv = emvManager.getTLVData(0x5F20, EncryptionMode.CLEAR, 3);
+                        holderName = BitConverter.ToString(nameTlv.data);
+                        holderName = holderName.Replace("-", "");
+                        byte[] raw = new byte[holderName.Length / 2];
                         for (int i = 0; i < raw.Length; i++)
                         {
-                            raw[i] = Convert.ToByte(tk1.Substring(i * 2, 2), 16);
+                            raw[i] = Convert.ToByte(holderName.Substring(i * 2, 2), 16);
                         }
                         // The name tag is hex-decoded back to bytes and read as ASCII.
-                        tk1 = System.Text.Encoding.ASCII.GetString(raw);
+                        holderName = System.Text.Encoding.ASCII.GetString(raw);
 
-                        DataWithEncryptionMode oTlv2 = emvManager.getTLVData(0x5F24, EncryptionMode.CLEAR, 3);
-                        expdt = BitConverter.ToString(oTlv2.data);
+                        DataWithEncryptionMode expiryTlv = emvManager.getTLVData(0x5F24, EncryptionMode.CLEAR, 3);
+                        expdt = BitConverter.ToString(expiryTlv.data);
                         expdt = expdt.Replace("-", "");
                     }
                     // Mode "1" reads track 2, name and expiry with SENCORD_ZONE but the PAN in
@@ -2393,30 +2392,30 @@ namespace ZenroTra
                     if (Hsmmode == "1")
                     {
 
-                       DataWithEncryptionMode oCardTlv_desense = emvManager.getTLVData(0x57, EncryptionMode.SENCORD_ZONE, 3);
-                        if (oCardTlv_desense != null)
+                       DataWithEncryptionMode track2Tlv = emvManager.getTLVData(0x57, EncryptionMode.SENCORD_ZONE, 3);
+                        if (track2Tlv != null)
                         {
-                            tk2 = BitConverter.ToString(oCardTlv_desense.data);
+                            tk2 = BitConverter.ToString(track2Tlv.data);
                             tk2 = tk2.Replace("-", "");
                         }
 
-                        DataWithEncryptionMode oTlv2_s = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
-                        cardno = BitConverter.ToString(oTlv2_s.data);
+                        DataWithEncryptionMode panTlv = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
+                        cardno = BitConverter.ToString(panTlv.data);
                         cardno = cardno.Replace("-", "");
                         msk_pan = cardno.Substring(0, 6) + "X".PadLeft(cardno.Length - 10, 'X') + cardno.Substring(cardno.Length - 4);
 
-                        DataWithEncryptionMode oTlv1_s = emvManager.getTLVData(0x5F20, EncryptionMode.SENCORD_ZONE, 3);
-                        tk1 = BitConverter.ToString(oTlv1_s.data);
-                        tk1 = tk1.Replace("-", "");
-                        byte[] raw = new byte[tk1.Length / 2];
+                        DataWithEncryptionMode nameTlv = emvManager.getTLVData(0x5F20, EncryptionMode.SENCORD_ZONE, 3);
+                        holderName = BitConverter.ToString(nameTlv.data);
+                        holderName = holderName.Replace("-", "");
+                        byte[] raw = new byte[holderName.Length / 2];
                         for (int i = 0; i < raw.Length; i++)
                         {
-                            raw[i] = Convert.ToByte(tk1.Substring(i * 2, 2), 16);
+                            raw[i] = Convert.ToByte(holderName.Substring(i * 2, 2), 16);
                         }
-                        tk1 = System.Text.Encoding.ASCII.GetString(raw);
+                        holderName = System.Text.Encoding.ASCII.GetString(raw);
 
-                        DataWithEncryptionMode oTlv3_s = emvManager.getTLVData(0x5F24, EncryptionMode.SENCORD_ZONE, 3);
-                        expdt = BitConverter.ToString(oTlv3_s.data);
+                        DataWithEncryptionMode expiryTlv = emvManager.getTLVData(0x5F24, EncryptionMode.SENCORD_ZONE, 3);
+                        expdt = BitConverter.ToString(expiryTlv.data);
                         expdt = expdt.Replace("-", "");
                     }
 
@@ -2424,30 +2423,30 @@ namespace ZenroTra
                     if (Hsmmode == "3")
                     {
 
-                        DataWithEncryptionMode oCardTlv_ped = emvManager.getTLVData(0x57, EncryptionMode.PEDECRYPT, 3);
-                        if (oCardTlv_ped != null)
+                        DataWithEncryptionMode track2Tlv = emvManager.getTLVData(0x57, EncryptionMode.PEDECRYPT, 3);
+                        if (track2Tlv != null)
                         {
-                            tk2 = BitConverter.ToString(oCardTlv_ped.data);
+                            tk2 = BitConverter.ToString(track2Tlv.data);
                             tk2 = tk2.Replace("-", "");
                         }
 
-                        DataWithEncryptionMode oTlv2_p = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
-                        cardno = BitConverter.ToString(oTlv2_p.data);
+                        DataWithEncryptionMode panTlv = emvManager.getTLVData(0x5A, EncryptionMode.CLEAR, 3);
+                        cardno = BitConverter.ToString(panTlv.data);
                         cardno = cardno.Replace("-", "");
                         msk_pan = cardno.Substring(0, 6) + "X".PadLeft(cardno.Length - 10, 'X') + cardno.Substring(cardno.Length - 4);
 
-                        DataWithEncryptionMode oTlv1_p = emvManager.getTLVData(0x5F20, EncryptionMode.PEDECRYPT, 3);
-                        tk1 = BitConverter.ToString(oTlv1_p.data);
-                        tk1 = tk1.Replace("-", "");
-                        byte[] raw = new byte[tk1.Length / 2];
+                        DataWithEncryptionMode nameTlv = emvManager.getTLVData(0x5F20, EncryptionMode.PEDECRYPT, 3);
+                        holderName = BitConverter.ToString(nameTlv.data);
+                        holderName = holderName.Replace("-", "");
+                        byte[] raw = new byte[holderName.Length / 2];
                         for (int i = 0; i < raw.Length; i++)
                         {
-                            raw[i] = Convert.ToByte(tk1.Substring(i * 2, 2), 16);
+                            raw[i] = Convert.ToByte(holderName.Substring(i * 2, 2), 16);
                         }
-                        tk1 = System.Text.Encoding.ASCII.GetString(raw);
+                        holderName = System.Text.Encoding.ASCII.GetString(raw);
 
-                        DataWithEncryptionMode oTlv3_p = emvManager.getTLVData(0x5F24, EncryptionMode.PEDECRYPT, 3);
-                        expdt = BitConverter.ToString(oTlv3_p.data);
+                        DataWithEncryptionMode expiryTlv = emvManager.getTLVData(0x5F24, EncryptionMode.PEDECRYPT, 3);
+                        expdt = BitConverter.ToString(expiryTlv.data);
                         expdt = expdt.Replace("-", "");
                     }
 
@@ -2461,19 +2460,19 @@ namespace ZenroTra
                          pin = ped.pedGetPinBlock(1, "4,6", Encoding.ASCII.GetBytes(cardno), 0, 30000);
 
                         string strPin = BitConverter.ToString(pin);
-                        pinblock_key = strPin.Replace("-", "");
+                        pinBlock = strPin.Replace("-", "");
 
                         ui.scrCls();
                         // The expiry is the first four hex digits of tag 0x5F24, i.e. YYMM.
                         // Example: "251231" gives "2512".
                         if (Hsmmode == "0" || Hsmmode == "2")
-                            return "1|GET|" + cardno + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + tk1 + "|" + pinblock_key;
+                            return "1|GET|" + cardno + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + holderName + "|" + pinBlock;
                         else
-                            return "1|GET|" + msk_pan + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + tk1 + "|" + pinblock_key;
+                            return "1|GET|" + msk_pan + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + holderName + "|" + pinBlock;
                     }
                     else
                     {
-                        return "1|GET|" + cardno + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + tk1;
+                        return "1|GET|" + cardno + "|" + expdt.Substring(0, 4) + "|" + tk2 + "|" + holderName;
                     }
 
 
@@ -3120,17 +3119,17 @@ namespace ZenroTra
             ILog log = LogManager.GetLogger(typeof(Verifone));
             log.Info(": DLL V." + dll_version + @":Generate_KCV   :  INFO : Entered");
 
-            string base64Key = "";
+            string kcv = "";
             string[] values = null;
             string value = null;
 
             TripleDESCryptoServiceProvider provider = null;
-            byte[] hashBytes = null;
+            byte[] encrypted = null;
 
             byte[] IV = new byte[8];
             // ECB ignores the IV. The 16 zero input bytes form two identical blocks, and only the
             // start of the first one is kept.
-            byte[] inputx = new byte[16];
+            byte[] zeroBlocks = new byte[16];
             try
             {
 
@@ -3143,24 +3142,24 @@ namespace ZenroTra
                 provider.IV = IV;
                 provider.Mode = CipherMode.ECB;
                 ICryptoTransform encryptor = provider.CreateEncryptor();
-                hashBytes = encryptor.TransformFinalBlock(inputx, 0, inputx.Length);
+                encrypted = encryptor.TransformFinalBlock(zeroBlocks, 0, zeroBlocks.Length);
                 // BitConverter.ToString gives "AA-BB-CC-DD-...". Its first 8 characters,
                 // "AA-BB-CC", lose their dashes below and leave "AABBCC".
-                base64Key = BitConverter.ToString(hashBytes).Substring(0, 8);
+                kcv = BitConverter.ToString(encrypted).Substring(0, 8);
 
                 provider.Clear();
 
-                values = base64Key.Split('-');
+                values = kcv.Split('-');
 
-                base64Key = "";
+                kcv = "";
                 foreach (string cstring in values)
                 {
                     value = cstring;
-                    base64Key += value;
+                    kcv += value;
 
                 }
-                log.Info(": DLL V." + dll_version + @":Generate_KCV   :  INFO : KCV " + base64Key);
-                return base64Key;
+                log.Info(": DLL V." + dll_version + @":Generate_KCV   :  INFO : KCV " + kcv);
+                return kcv;
             }
            
             catch (System.ArgumentException ex1)
@@ -3850,29 +3849,29 @@ namespace ZenroTra
 
             string Pinblock = String.Empty;
             int retval1, retval2, retval3;
-            string t0;
-            IntPtr cardinfo = IntPtr.Zero;
-            IntPtr FDkey = IntPtr.Zero;
+            string cardData;
+            IntPtr dpkValue = IntPtr.Zero;
+            IntPtr ppkValue = IntPtr.Zero;
 
-          IntPtr dev_det = IntPtr.Zero;
+          IntPtr cardInfo = IntPtr.Zero;
           // The native card read writes its '|'-separated reply into this 200-byte buffer.
-          dev_det = Marshal.AllocHGlobal(200);
+          cardInfo = Marshal.AllocHGlobal(200);
 
             try
             {
                 if (DPK != "#")
                 {
                     //Load DPK
-                    cardinfo = Marshal.StringToHGlobalAnsi(DPK);
-                    retval1 = Sunyard_loadKey(2, cardinfo);
+                    dpkValue = Marshal.StringToHGlobalAnsi(DPK);
+                    retval1 = Sunyard_loadKey(2, dpkValue);
                     if (retval1 != 1) return "0";
                 }
 
                 if (PPK != "#")
                 {
                     //Load PPK
-                    FDkey = Marshal.StringToHGlobalAnsi(PPK);
-                    retval2 = Sunyard_loadKey(3, FDkey);
+                    ppkValue = Marshal.StringToHGlobalAnsi(PPK);
+                    retval2 = Sunyard_loadKey(3, ppkValue);
                     if (retval2 != 1) return "0";
                 }
 
@@ -3898,15 +3897,15 @@ namespace ZenroTra
 
                 if (hsmmode == "3")
                 {
-                    retval3 = Sunyard_getCardInfo(30, 1, dev_det);
+                    retval3 = Sunyard_getCardInfo(30, 1, cardInfo);
                     if (retval3 == 1)
                     {
-                        t0 = Marshal.PtrToStringAnsi(dev_det);
+                        cardData = Marshal.PtrToStringAnsi(cardInfo);
                         // Reply fields are [2] PAN, [3] expiry, [4] encrypted track, [5] name and
                         // [6] PIN block. Each must reach a minimum length or the read fails with
                         // "Error:-103". The minimums are PAN 16, expiry 4, track 64 here (32 in
                         // mode "1"), name 25 and PIN block 16.
-                        string[] vals = t0.Split('|');
+                        string[] vals = cardData.Split('|');
 
                         MaskedPAN = vals[2];
                         if (MaskedPAN.Length < 16)
@@ -3956,11 +3955,11 @@ namespace ZenroTra
                 }
                 else if (hsmmode == "1")
                 {
-                    retval3 = Sunyard_getCardInfo(30, 2, dev_det);
+                    retval3 = Sunyard_getCardInfo(30, 2, cardInfo);
                     if (retval3 == 1)
                     {
-                        t0 = Marshal.PtrToStringAnsi(dev_det);
-                        string[] vals = t0.Split('|');
+                        cardData = Marshal.PtrToStringAnsi(cardInfo);
+                        string[] vals = cardData.Split('|');
                         MaskedPAN = vals[2];
                         if (MaskedPAN.Length < 16)
                         {
@@ -4045,9 +4044,9 @@ namespace ZenroTra
             }
             finally
             {
-                Marshal.FreeHGlobal(cardinfo);
-                Marshal.FreeHGlobal(FDkey);
-                Marshal.FreeHGlobal(dev_det);
+                Marshal.FreeHGlobal(dpkValue);
+                Marshal.FreeHGlobal(ppkValue);
+                Marshal.FreeHGlobal(cardInfo);
             }
         }
         //=======Sunyard- Func_loadkey==
@@ -4380,7 +4379,7 @@ namespace ZenroTra
                 string newPin = "";
                 string conPin = "";
 
-                bool stat = false;
+                bool swiped = false;
                 uint msStart, msCurrent, msEndOp, stStart, stCurrent, hrStart, hrCurrent, mnStart, mnCurrent;
                 long ShortTimeout = 20000;
                 long endTime = Convert.ToInt64(System.DateTime.Now.Millisecond) + ShortTimeout;
@@ -4393,8 +4392,8 @@ namespace ZenroTra
                     serno = baseSystem.readSN();
                     ui.scrCls();
 
-                    byte[] value1;
-                    value1 = baseSystem.getTermInfo();
+                    byte[] termInfo;
+                    termInfo = baseSystem.getTermInfo();
 
                     if (PPK != "#")
                     {
@@ -4412,7 +4411,7 @@ namespace ZenroTra
 
 
                     //******** Card Swipe***********
-                    if (value1[0] == 0x23)
+                    if (termInfo[0] == 0x23)
                     {
                         ui.scrShowText("%P1400%F1Swipe  Card %P1410Insert Card");
                     }
@@ -4432,12 +4431,12 @@ namespace ZenroTra
                     {
                         if (mag.magSwiped())
                         {
-                            stat = true;
+                            swiped = true;
                             break;
                         }
                         if (icc.iccDetect(0x00))
                         {
-                            stat = false;
+                            swiped = false;
                             break;
                         }
 
@@ -4461,7 +4460,7 @@ namespace ZenroTra
 
 
                     ui.scrCls();
-                    if (stat)
+                    if (swiped)
                     {
                         name = expdt = cardno = track2data = msk_pan = null;
                         if (hsmmode == "0" || hsmmode == "2")
@@ -4727,7 +4726,7 @@ namespace ZenroTra
                 }
 
 
-                if (stat)
+                if (swiped)
                 {
                     if (Pin_flag == "0")
                     {
