@@ -201,7 +201,7 @@ namespace ZenroTra
         {
             BasicConfigurator.Configure();
             ILog log = LogManager.GetLogger(typeof(Verifone));
-            string ret, reqMsg, resMsg, infpath, o_file, devname;
+            string reqMsg, resMsg, infpath, o_file, devname;
             try
             {
                 reqMsg = null;
@@ -229,7 +229,7 @@ namespace ZenroTra
                 log.Info(": DLL V." + dll_version + @":PrintReceipt     :  INFO : Port-" + PORT);
                 if (string.IsNullOrEmpty(PORT) | PORT == "0")
                 {
-                    return ret = "Error:-100";
+                    return "Error:-100";
                 }
 
                 // "00" is rejected here. "0" passes, then fails the count match with "Error:-202"
@@ -237,11 +237,11 @@ namespace ZenroTra
                 // ends in "0".
                 if (string.IsNullOrEmpty(line) || line == "00")
                 {
-                    return ret = "Error:-101";
+                    return "Error:-101";
                 }
                 if (Convert.ToInt32(line) > 20)
                 {
-                    return ret = "Error:-200";
+                    return "Error:-200";
                 }
 
                 reqMsg = line + "|" + rcptData;
@@ -256,16 +256,16 @@ namespace ZenroTra
                     if (splldata[i].Length > 40)
                     {
                         log.Info(": DLL V." + dll_version + @":PrintReceipt Data Len- " + splldata[i].Length);
-                        return ret = "Error:-201";
+                        return "Error:-201";
                     }
                 }
                 if (splldata.Length > 20)
                 {
-                    return ret = "Error:-201";
+                    return "Error:-201";
                 }
                 if (splldata.Length != Convert.ToInt32(line))
                 {
-                    return ret = "Error:-202";
+                    return "Error:-202";
                 }
 
 
@@ -276,18 +276,18 @@ namespace ZenroTra
                 // and a code.
                 if (resMsg == "0" || resMsg.Length < 4)
                 {
-                    return ret = "Error:-109";
+                    return "Error:-109";
                 }
                 // Device errors from form_Req_Msg ("Error:-nnn") are passed through unchanged.
                 if (resMsg.Substring(0, 3) == "Err")
                 {
-                    return ret = resMsg;
+                    return resMsg;
                 }
                 if (resMsg.Substring(2, Convert.ToInt32(resMsg.Substring(0, 3))) != "0")
                 {
-                    return ret = "1";
+                    return "1";
                 }
-                return ret = "Error:-110";
+                return "Error:-110";
 
 
 
@@ -313,7 +313,7 @@ namespace ZenroTra
             {
                 log.Error(": DLL V." + dll_version + @":PrintReceipt     :  ERR : [" + ex.Message.ToString() + "]");
             }
-            return ret = "0";
+            return "0";
 
         }
 
@@ -331,12 +331,11 @@ namespace ZenroTra
             {
                 
 
-                string reqMsg, resMsg, infpath, o_file, devname;
+                string reqMsg, o_file, devname;
 
 
                 devname = null;
                 reqMsg = null;
-                resMsg = null;
                  o_file = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad.log";
                 if (File.Exists(o_file))
                 {
@@ -518,7 +517,7 @@ namespace ZenroTra
                 else
                 {
                     dataInStr = "";
-                    lenStr = "000".PadLeft(3, '0');
+                    lenStr = "000";
                 }
 
 
@@ -548,20 +547,19 @@ namespace ZenroTra
                         reqMsg = dataInStr + Convert.ToChar(ETX).ToString();
                         reqMsg = Convert.ToChar(STX).ToString() + reqMsg;
 
-                        string trdata_str = sendReq(reqMsg);
-                        if (trdata_str == "")
+                        resMsg = sendReq(reqMsg);
+                        if (resMsg == "")
                         {
                             log.Error(": DLL V." + dll_version + @":form_Req_Msg  : ERR :  [Res Msg from device == NULL  --->TIME OUT ]");
                             return "Error:-101";
 
                         }
-                        if (trdata_str == "0")
+                        if (resMsg == "0")
                         {
                             log.Info(": DLL V." + dll_version + @":form_Req_Msg  : ERR :  [Res Msg from device == NULL  --->TIME OUT ]");
                             return "Error:-103";
                         }
 
-                        resMsg = trdata_str;
                         int T_index;
                         // The reply is cut from the first occurrence of the id onward, which drops
                         // STX and anything before it. If the id does not occur, IndexOf gives -1,
@@ -712,7 +710,7 @@ namespace ZenroTra
                         // characters 1-2 of that string are "rr".
                         if (tranId.PadLeft(2, '0') != resMsg.Substring(1, 2))
                         {
-                            return resMsg = "0";
+                            return "0";
                         }
 
                         // A reply of 10 characters or fewer is returned exactly as received,
@@ -770,7 +768,7 @@ namespace ZenroTra
             }
 
             // This line is reached only through one of the exception handlers.
-            return resMsg = "0";
+            return "0";
 
         }
 
@@ -1300,11 +1298,10 @@ namespace ZenroTra
 
             ILog log = LogManager.GetLogger(typeof(Verifone));
 
-            string reqMsg, resMsg, infpath, o_file, devname;
+            string resMsg, infpath, o_file, devname;
             try
             {
                 devname = null;
-                reqMsg = null;
                 resMsg = null;
                  o_file = @"C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad.log";
                 if (File.Exists(o_file))
@@ -1820,7 +1817,6 @@ namespace ZenroTra
                 string resp;
                 string serno = null;
 
-                string hexString = "";
                 string combString = "";
                 string encPin = "";
                 string encmsg = "";
@@ -1830,8 +1826,7 @@ namespace ZenroTra
 
                 bool swiped = false;
                 uint msStart, msCurrent, msEndOp, stStart, stCurrent, hrStart, hrCurrent, mnStart, mnCurrent;
-                long ShortTimeout = 20000;
-                long endTime = Convert.ToInt64(System.DateTime.Now.Millisecond) + ShortTimeout;
+                long endTime;
 
                 config_Pax();
 
@@ -1959,8 +1954,7 @@ namespace ZenroTra
                         combString = "";
                         foreach (string cstring in values)
                         {
-                            hexString = cstring;
-                            combString = combString + hexString;
+                            combString = combString + cstring;
 
                         }
 
@@ -2041,8 +2035,7 @@ namespace ZenroTra
                         combString = "";
                         foreach (string cstring in values)
                         {
-                            hexString = cstring;
-                            combString = combString + hexString;
+                            combString = combString + cstring;
 
                         }
 
@@ -2106,8 +2099,7 @@ namespace ZenroTra
                         combString = "";
                         foreach (string cstring in values)
                         {
-                            hexString = cstring;
-                            combString = combString + hexString;
+                            combString = combString + cstring;
 
                         }
 
@@ -2147,8 +2139,7 @@ namespace ZenroTra
                     encPin = "";
                     foreach (string cstring in values)
                     {
-                        hexString = cstring;
-                        encPin = encPin + hexString;
+                        encPin = encPin + cstring;
 
 
                     }
@@ -2668,23 +2659,18 @@ namespace ZenroTra
                             if (hsmMode == "2")
                             {
                                 string[] vall = resMsg.Split('|');
-                                string a = null, b = null, base_str = null, c = null;
+                                string base_str = "";
                                 int i = 0;
-                                i = 0;
-                                base_str = "";
                                 foreach (string value in vall)
                                 {
-                                    a = value;
                                     i++;
                                     if (i == 5)
                                     {
-                                        b = a;
-                                        c = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(b));
-                                        base_str = base_str + c + "|";
+                                        base_str = base_str + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value)) + "|";
                                     }
                                     else
                                     {
-                                        base_str = base_str + a + "|";
+                                        base_str = base_str + value + "|";
                                     }
 
                                 }
@@ -2926,13 +2912,13 @@ namespace ZenroTra
                     ui.scrShowText("%P1400%F1Loading TMK2.");
                     System.Threading.Thread.Sleep(3000);
                     KeyInfo.ucSrcKeyIdx = 0x00;
-                    KeyInfo.ucDstKeyIdx = Convert.ToByte(2);
+                    KeyInfo.ucDstKeyIdx = 2;
                     KeyInfo.ucDstKeyType = 4;
                     KeyInfo.iDstKeyLen = Convert.ToByte(key.Length);
                     Array.Copy(key, KeyInfo.aucDstKeyValue, key.Length);
 
                     KcvInfo.iCheckMode = 0x01;
-                    KcvInfo.iCheckMode = Convert.ToByte(0x01);
+                    KcvInfo.iCheckMode = 0x01;
                     KcvInfo.isForGetKcv = true;
                     KcvInfo.aucCheckBuf[0] = 0x04;
                     ped.pedWriteKey(KeyInfo, KcvInfo);
@@ -2965,7 +2951,7 @@ namespace ZenroTra
 
                     KeyInfo.ucSrcKeyType = 2;
                     KeyInfo.ucSrcKeyIdx = 1;
-                    KeyInfo.ucDstKeyIdx = Convert.ToByte(1);
+                    KeyInfo.ucDstKeyIdx = 1;
                     KeyInfo.ucDstKeyType = 3;
                     KeyInfo.iDstKeyLen = Convert.ToByte(key.Length);
                     Array.Copy(key, KeyInfo.aucDstKeyValue, key.Length);
@@ -2994,7 +2980,7 @@ namespace ZenroTra
 
                     KeyInfo.ucSrcKeyType = 4;
                     KeyInfo.ucSrcKeyIdx = 2;
-                    KeyInfo.ucDstKeyIdx = Convert.ToByte(3);
+                    KeyInfo.ucDstKeyIdx = 3;
                     KeyInfo.ucDstKeyType = 5;
                     KeyInfo.iDstKeyLen = Convert.ToByte(key.Length);
                     Array.Copy(key, KeyInfo.aucDstKeyValue, key.Length);
@@ -3066,19 +3052,12 @@ namespace ZenroTra
             {
 
 
-                string keyString;
-
-                keyString = null;
-                keyString = KEY;
-
-                int NumberOfCharacters = keyString.Length / 2;
+                int NumberOfCharacters = KEY.Length / 2;
 
                 byte[] raw = new byte[NumberOfCharacters];
-                int i;
-                i = 0;
-                for (i = 0; i <= NumberOfCharacters - 1; i++)
+                for (int i = 0; i <= NumberOfCharacters - 1; i++)
                 {
-                    raw[i] = Convert.ToByte(keyString.Substring(i * 2, 2), 16);
+                    raw[i] = Convert.ToByte(KEY.Substring(i * 2, 2), 16);
 
                 }
                 keybyte = raw;
@@ -3121,7 +3100,6 @@ namespace ZenroTra
 
             string kcv = "";
             string[] values = null;
-            string value = null;
 
             TripleDESCryptoServiceProvider provider = null;
             byte[] encrypted = null;
@@ -3154,8 +3132,7 @@ namespace ZenroTra
                 kcv = "";
                 foreach (string cstring in values)
                 {
-                    value = cstring;
-                    kcv += value;
+                    kcv += cstring;
 
                 }
                 log.Info(": DLL V." + dll_version + @":Generate_KCV   :  INFO : KCV " + kcv);
@@ -3273,8 +3250,8 @@ namespace ZenroTra
 
             int i = 0, j = 0;
             byte[] tmpArr = new byte[asciiArr.Length / 2];
-            int g_value = 0;
-            int g_value1 = 0;
+            int byteValue = 0;
+            int lowNibble = 0;
 
 
 
@@ -3286,16 +3263,14 @@ namespace ZenroTra
                     string curValue = asciiArr.Substring(i, 1);
                     if (curValue == "D")
                     {
-                        int v = 13;
-                        curValue = Convert.ToString(v);
+                        curValue = "13";
 
 
                     }
 
                     else if (curValue == "=")
                     {
-                        int v = 6;
-                        curValue = Convert.ToString(v);
+                        curValue = "6";
 
                     }
 
@@ -3303,38 +3278,34 @@ namespace ZenroTra
                     {
                         if ((Convert.ToInt32(curValue[0]) > 47) & (Convert.ToInt32(curValue[0]) < 58))
                         {
-                            int v = Convert.ToInt32(curValue[0]) - 48;
-                            curValue = Convert.ToString(v);
+                            curValue = Convert.ToString(Convert.ToInt32(curValue[0]) - 48);
 
 
                         }
                         else if ((Convert.ToInt32(curValue[0]) >= 65) & (Convert.ToInt32(curValue[0]) <= 70))
                         {
-                            int v = Convert.ToInt32(curValue[0]) - 55;
-                            curValue = Convert.ToString(v);
+                            curValue = Convert.ToString(Convert.ToInt32(curValue[0]) - 55);
                         }
 
 
                     }
-                    g_value = Convert.ToInt16(curValue);
+                    byteValue = Convert.ToInt16(curValue);
 
 
 
                     curValue = asciiArr.Substring(i + 1, 1);
                     if ((Convert.ToInt32(curValue[0]) > 47) & (Convert.ToInt32(curValue[0]) < 58))
                     {
-                        int v = Convert.ToInt32(curValue[0]) - 48;
-                        curValue = Convert.ToString(v);
+                        curValue = Convert.ToString(Convert.ToInt32(curValue[0]) - 48);
                     }
                     else if ((Convert.ToInt32(curValue[0]) >= 65) & (Convert.ToInt32(curValue[0]) <= 70))
                     {
-                        int v = Convert.ToInt32(curValue[0]) - 55;
-                        curValue = Convert.ToString(v);
+                        curValue = Convert.ToString(Convert.ToInt32(curValue[0]) - 55);
                     }
-                    g_value1 = Convert.ToInt16(curValue);
-                    g_value *= 16;
-                    g_value += g_value1;
-                    tmpArr[j] = Convert.ToByte(g_value);
+                    lowNibble = Convert.ToInt16(curValue);
+                    byteValue *= 16;
+                    byteValue += lowNibble;
+                    tmpArr[j] = Convert.ToByte(byteValue);
                     j++;
                     i = i + 2;
 
@@ -4300,23 +4271,18 @@ namespace ZenroTra
                         if (hsmMode == "2") 
                         {
                             string[] vall = reqMsg.Split('|');
-                            string a = null, b = null, base_str = null, c = null;
+                            string base_str = "";
                             int i = 0;
-                            i = 0;
-                            base_str = "";
                             foreach (string value in vall)
                             {
-                                a = value;
                                 i++;
                                 if (i == 5)
                                 {
-                                    b = a;
-                                    c = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(b));
-                                    base_str = base_str + c + "|";
+                                    base_str = base_str + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value)) + "|";
                                 }
                                 else
                                 {
-                                    base_str = base_str + a + "|";
+                                    base_str = base_str + value + "|";
                                 }
 
                             }
@@ -4370,7 +4336,6 @@ namespace ZenroTra
                 string resp;
                 string serno = null;
 
-                string hexString = "";
                 string combString = "";
                 string encmsg = "";
                 string[] values = null;
@@ -4381,8 +4346,7 @@ namespace ZenroTra
 
                 bool swiped = false;
                 uint msStart, msCurrent, msEndOp, stStart, stCurrent, hrStart, hrCurrent, mnStart, mnCurrent;
-                long ShortTimeout = 20000;
-                long endTime = Convert.ToInt64(System.DateTime.Now.Millisecond) + ShortTimeout;
+                long endTime;
 
                 if (Pin_flag != "1")
                 {
@@ -4499,8 +4463,7 @@ namespace ZenroTra
                             combString = "";
                             foreach (string cstring in values)
                             {
-                                hexString = cstring;
-                                combString = combString + hexString;
+                                combString = combString + cstring;
 
                             }
 
@@ -4572,8 +4535,7 @@ namespace ZenroTra
                             combString = "";
                             foreach (string cstring in values)
                             {
-                                hexString = cstring;
-                                combString = combString + hexString;
+                                combString = combString + cstring;
 
                             }
 
@@ -4635,8 +4597,7 @@ namespace ZenroTra
                             combString = "";
                             foreach (string cstring in values)
                             {
-                                hexString = cstring;
-                                combString = combString + hexString;
+                                combString = combString + cstring;
 
                             }
 
