@@ -10,12 +10,12 @@ namespace ZenroTra
     /// </summary>
     class EmvCB : EmvCallbackHandler
     {
-        private Verifone mf;
+        private Verifone verifone;
         // Constructors
 
-        public EmvCB(Verifone mainForm)
+        public EmvCB(Verifone verifone)
         {
-            mf = mainForm;
+            this.verifone = verifone;
         }
 
         //
