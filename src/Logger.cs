@@ -26,20 +26,9 @@ namespace ZenroTra
             yearStr = todaysDate.Substring(0, 4);
             // The file name uses day, month, year order (ddMMyyyy).
             string logFileDate = dateStr + monthStr + yearStr;
-            string hour=null,min=null,sec=null,mil=null;
-            hour = Convert.ToString(DateTime.Now.Hour);
-            hour = hour.PadLeft(2, '0');
-            min = Convert.ToString(DateTime.Now.Minute);
-            min = min.PadLeft(2, '0');
-            sec = Convert.ToString(DateTime.Now.Second);
-            sec = sec.PadLeft(2, '0');
-            mil = Convert.ToString(DateTime.Now.Millisecond);
-            mil = mil.PadLeft(3, '0');
          
             string version = "4.8";
          
-            string LogTime = null;
-          LogTime = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss:fff");
                 logPath = "C:" + Path.DirectorySeparatorChar + "OBDAVIOKioskPinpad" + Path.DirectorySeparatorChar + "Dll_Logs" + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(logPath))
                 {
