@@ -70,7 +70,7 @@ namespace ZenroTra
             string devname = null;
             string comPort = readPortName(ref devname);
             cfg = ConfigManager.getInstance();
-            cfg.commType = (String)"usb";
+            cfg.commType = "usb";
             if (!string.IsNullOrEmpty(comPort) & comPort != "0")
             {
                 cfg.usbPort = comPort;
@@ -712,13 +712,10 @@ namespace ZenroTra
                 string track1 = "";
                 string track2 = "";
                 string pinBlock = "";
-                string bytedata = null;
                 bool bflag = false;
                 bool detected = false;
                 uint ji, jj, jl;
                 uint mi, mj, ml = 0;
-                long nSecond = 20 * 1000;
-                Convert.ToInt64(DateTime.Now.Millisecond);
                 config_Pax();
                 baseSystem.beep();
                 sn = baseSystem.readSN();
@@ -771,7 +768,7 @@ namespace ZenroTra
                         detected = true;
                         break;
                     }
-                    else if (icc.iccDetect((byte)0x00))
+                    else if (icc.iccDetect(0x00))
                     {
                         detected = true;
                         break;
@@ -795,7 +792,7 @@ namespace ZenroTra
                     name = expdt = cardno = track2data = msk_pan = null;
                     if (hsmmode == "0" || hsmmode == "2") //CLEAR
                     {
-                        track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, (byte)3);
+                        track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, 3);
                         log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_clr.track1?.Length);
                         if (track_clr.track1 == null)
                         {
@@ -819,8 +816,7 @@ namespace ZenroTra
                         track2 = "";
                         foreach (string elem in wr)
                         {
-                            bytedata = elem;
-                            track2 = track2 + bytedata;
+                            track2 = track2 + elem;
                         }
                         int startIndex = track2.Length;
                         byte[] hexRawData = new byte[startIndex / 2];
@@ -859,7 +855,7 @@ namespace ZenroTra
                     }
                     if (hsmmode == "1") // MSK
                     {
-                        track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, (byte)3);
+                        track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, 3);
                         log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track_bcd.track1?.Length);
                         if (track_bcd.track1 == null)
                         {
@@ -883,8 +879,7 @@ namespace ZenroTra
                         track2 = "";
                         foreach (string elem in wr)
                         {
-                            bytedata = elem;
-                            track2 = track2 + bytedata;
+                            track2 = track2 + elem;
                         }
                         if (track1.Length >= 45 && track2.Length >= 21)
                         {
@@ -905,7 +900,7 @@ namespace ZenroTra
                     }
                     if (hsmmode == "3") //DUKPT
                     {
-                        track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, (byte)3);
+                        track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, 3);
                         log.CreateLogFile("pax_getcardinfo:  INFO : Track 1 len" + track.track1?.Length);
                         if (track.track1 == null)
                         {
@@ -926,8 +921,7 @@ namespace ZenroTra
                         track2 = "";
                         foreach (string elem in wr)
                         {
-                            bytedata = elem;
-                            track2 = track2 + bytedata;
+                            track2 = track2 + elem;
                         }
                         if (track1.Length >= 45 && track2.Length >= 21)
                         {
@@ -949,14 +943,13 @@ namespace ZenroTra
                     // Asks the PED for a PIN block with key index 1, the PAN bytes from this read
                     // and a 30000 ms timeout. The result is hex without dashes: 8 bytes give 16
                     // characters.
-                    string pinblock = BitConverter.ToString(ped.pedGetPinBlock((byte)0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
+                    string pinblock = BitConverter.ToString(ped.pedGetPinBlock(0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
                     ui.scrCls();
                     string[] wrt = pinblock.Split('-');
                     pinBlock = "";
                     foreach (string elem in wrt)
                     {
-                        bytedata = elem;
-                        pinBlock = pinBlock + bytedata;
+                        pinBlock = pinBlock + elem;
                     }
                     mag.magClose();
                     if (hsmmode == "0" || hsmmode == "2")
@@ -1101,28 +1094,22 @@ namespace ZenroTra
                         {
 
                             string[] cardinfo = res_msg.Split('|');
-                            string info = null;
-                            string trackdata = null;
-                            string trackdata_new = null;
-                            string encode = null;
-                            int count = 0; count = 0; trackdata_new = "";
+                            string trackdata_new = "";
+                            int count = 0;
                             // The 5th '|' field (track data) is replaced by its Base64 form, and
                             // the other fields are copied unchanged. For example,
                             // "1|GET|pan|exp|T2|name" becomes "1|GET|pan|exp|<b64 of T2>|name".
                             // The trailing '|' added by the loop is trimmed on return.
                             foreach (string elem in cardinfo)
                             {
-                                info = elem;
                                 count++;
                                 if (count == 5)
                                 {
-                                    trackdata = info;
-                                    encode = Convert.ToBase64String(Encoding.UTF8.GetBytes(trackdata));
-                                    trackdata_new = trackdata_new + encode + "|";
+                                    trackdata_new = trackdata_new + Convert.ToBase64String(Encoding.UTF8.GetBytes(elem)) + "|";
                                 }
                                 else
                                 {
-                                    trackdata_new = trackdata_new + info + "|";
+                                    trackdata_new = trackdata_new + elem + "|";
                                 }
                             }
                             res_msg = trackdata_new;
@@ -1259,12 +1246,12 @@ namespace ZenroTra
                     ui.scrShowText("%P1400%F1Loading TMK2.");
                     System.Threading.Thread.Sleep(3000);
                     key_Info.ucSrcKeyIdx = 0X0;
-                    key_Info.ucDstKeyIdx = Convert.ToByte(0X02);
+                    key_Info.ucDstKeyIdx = 0X02;
                     key_Info.ucDstKeyType = 0X04;
                     key_Info.iDstKeyLen = Convert.ToByte(by_keyvalue.Length);                   
                     System.Array.Copy(by_keyvalue, key_Info.aucDstKeyValue, by_keyvalue.Length);
                     kcvInf.iCheckMode = 0x01;
-                    kcvInf.iCheckMode = Convert.ToByte(1);
+                    kcvInf.iCheckMode = 1;
                     kcvInf.isForGetKcv = true;
                     kcvInf.aucCheckBuf[0] = 0x04;                    
                     ped.pedWriteKey(key_Info, kcvInf);
@@ -1286,10 +1273,10 @@ namespace ZenroTra
                     ui.scrCls();
                     ui.scrShowText("%P1400%F1Loading PPK..");
                     log.CreateLogFile("pax_load_key   :  INFO : Loading PPK");
-                    key_Info.ucSrcKeyType = (byte)2;
-                    key_Info.ucSrcKeyIdx = (byte)1;
-                    key_Info.ucDstKeyIdx =  Convert.ToByte(0x01);
-                    key_Info.ucDstKeyType = (byte)3;
+                    key_Info.ucSrcKeyType = 2;
+                    key_Info.ucSrcKeyIdx = 1;
+                    key_Info.ucDstKeyIdx = 0x01;
+                    key_Info.ucDstKeyType = 3;
                     key_Info.iDstKeyLen = Convert.ToByte(by_keyvalue.Length);                     
                     System.Array.Copy(by_keyvalue, key_Info.aucDstKeyValue, by_keyvalue.Length);
                     kcv2.iCheckMode = 3;
@@ -1309,10 +1296,10 @@ namespace ZenroTra
                     ui.scrShowText("%P1400%F1Loading DPK..");
                     log.CreateLogFile("pax_load_key   :  INFO : Loading DPK");                   
                     System.Threading.Thread.Sleep(3000);
-                    key_Info.ucSrcKeyType = (byte)4;
-                    key_Info.ucSrcKeyIdx = (byte)2;
-                    key_Info.ucDstKeyIdx = Convert.ToByte(0x03);
-                    key_Info.ucDstKeyType = (byte)5;
+                    key_Info.ucSrcKeyType = 4;
+                    key_Info.ucSrcKeyIdx = 2;
+                    key_Info.ucDstKeyIdx = 0x03;
+                    key_Info.ucDstKeyType = 5;
                     key_Info.iDstKeyLen = Convert.ToByte(by_keyvalue.Length);
                     System.Array.Copy(by_keyvalue, key_Info.aucDstKeyValue, by_keyvalue.Length);
                     kcvInf.iCheckMode = 0x01;                    
@@ -1342,17 +1329,13 @@ namespace ZenroTra
         /// </summary>
         public byte[] GetByte(string KEY)
         {
-            string s1 = null;
-            s1 = KEY;
-            int l;
-            l = s1.Length / 2;
-            byte[] m = new byte[l];
-            int ii;            
-            for (ii = 0; ii <= (l - 1); ii++)
+            int NumberOfCharacters = KEY.Length / 2;
+            byte[] raw = new byte[NumberOfCharacters];
+            for (int i = 0; i <= NumberOfCharacters - 1; i++)
             {
-                m[ii] = Convert.ToByte(s1.Substring((ii) * 2, 2), 16);
+                raw[i] = Convert.ToByte(KEY.Substring(i * 2, 2), 16);
             }
-            return m;
+            return raw;
         }
 
         /// <summary>
@@ -1365,15 +1348,12 @@ namespace ZenroTra
         {
             log.CreateLogFile("Generate_KCV   :  INFO : Entered");
             string kcv = "";
-            string bytedata =null;
-            byte[] keyv;
             byte[] keyIV = new byte[8];
             byte[] check = new byte[16];
-            keyv = keyval;
             try
             {
                 TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
-                tdes.Key = keyv;
+                tdes.Key = keyval;
                 tdes.Padding = PaddingMode.Zeros;
                 tdes.IV = keyIV;
                 tdes.Mode = CipherMode.ECB;
@@ -1385,8 +1365,7 @@ namespace ZenroTra
                 kcv = "";
                 foreach(string elem in wr)
                 {
-                    bytedata = elem;
-                    kcv = kcv + bytedata;
+                    kcv = kcv + elem;
                 }                                 
                 log.CreateLogFile("Generate_KCV   :  INFO : KCV " + kcv);
                 return kcv;
@@ -1526,11 +1505,6 @@ namespace ZenroTra
                     if (discname == null)
                     {
                         discname = string.Empty;
-                    }
-                    var caption = ((string)port.GetPropertyValue("Caption"));
-                    if (caption == null)
-                    {
-                        caption = string.Empty;
                     }
                     if (discname.IndexOf("PAX") != -1)
                     {
@@ -1675,11 +1649,6 @@ namespace ZenroTra
                         if (discname == null)
                         {
                             discname = string.Empty;
-                        }
-                        var caption = ((string)port.GetPropertyValue("Caption"));
-                        if (caption == null)
-                        {
-                            caption = string.Empty;
                         }
                         log.CreateLogFile("NAME :" + discname);
                         if (discname.IndexOf("PAX") != -1)
@@ -1912,7 +1881,6 @@ namespace ZenroTra
         {
             log.CreateLogFile("Func_loadkey   :  INFO : Entered");
             System.IntPtr keyvalue = System.IntPtr.Zero;
-            System.IntPtr plainPinBlock = System.IntPtr.Zero;
             if (keyValue.Length != 32)
             {
                 return "0";
@@ -2109,24 +2077,18 @@ namespace ZenroTra
                     {
 
                         string[] cardinfo = res_msg.Split('|');
-                        string info = null;
-                        string trackdata = null;
-                        string trackdata_new = null;
-                        string encode = null;
-                        int count = 0; count = 0; trackdata_new = "";
+                        string trackdata_new = "";
+                        int count = 0;
                         foreach (string elem in cardinfo)
                         {
-                            info = elem;
                             count++;
                             if (count == 5)
                             {
-                                trackdata = info;
-                                encode = Convert.ToBase64String(Encoding.UTF8.GetBytes(trackdata));
-                                trackdata_new = trackdata_new + encode + "|";
+                                trackdata_new = trackdata_new + Convert.ToBase64String(Encoding.UTF8.GetBytes(elem)) + "|";
                             }
                             else
                             {
-                                trackdata_new = trackdata_new + info + "|";
+                                trackdata_new = trackdata_new + elem + "|";
                             }
                         }
                         res_msg = trackdata_new;                        
@@ -2151,14 +2113,10 @@ namespace ZenroTra
             string sn;
             string track1 = "";
             string track2 = "";
-            string bytedata = null;
             bool bflag = false;
             bool detected = false;
             uint ji, jj, jl;
             uint mi, mj, ml = 0;
-            long nSecond = 20  * 1000;
-            Convert.ToInt64(DateTime.Now.Millisecond);
-            string pinblock = "";
             string pinNew = "";
             string pinCon = "";
             string pinold = "";
@@ -2210,7 +2168,7 @@ namespace ZenroTra
                             detected = true;
                             break;
                         }
-                        else if (icc.iccDetect((byte)0x00))
+                        else if (icc.iccDetect(0x00))
                         {
                             // An inserted chip card ends the wait but leaves bflag false, so the
                             // method reaches the final "0", which ChangePin reports as -104.
@@ -2237,7 +2195,7 @@ namespace ZenroTra
                         name = expdt = cardno = track2data = msk_pan = null;
                         if (hsmmode == "0" || hsmmode == "2") //CLEAR
                         {
-                            track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, (byte)3);
+                            track_clr = mag.magRead(EncryptionMode.MAGMODE_CLEAR, 3);
                             log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_clr.track1?.Length);
                             if (track_clr.track1 == null)
                             {
@@ -2286,7 +2244,7 @@ namespace ZenroTra
                         }
                         if (hsmmode == "1") // MSK
                         {
-                            track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, (byte)3);
+                            track_bcd = mag.magRead(EncryptionMode.MAGMODE_BCD, 3);
                             log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track_bcd.track1?.Length);
                             if (track_bcd.track1 == null)
                             {
@@ -2320,7 +2278,7 @@ namespace ZenroTra
                         }
                         if (hsmmode == "3") //DUKPT
                         {
-                            track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, (byte)3);
+                            track = mag.magRead(EncryptionMode.MAGMODE_DUKPT, 3);
                             log.CreateLogFile("pax_ChangePin:  INFO : Track 1 len" + track.track1?.Length);
                             if (track.track1 == null)
                             {
@@ -2359,13 +2317,13 @@ namespace ZenroTra
                                 ui.scrCls();
                                 ui.scrShowText("%P1400%F1ENTER OLD PIN%P0020");
 
-                                string pinblock1 = BitConverter.ToString(ped.pedGetPinBlock((byte)0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
+                                string pinblock1 = BitConverter.ToString(ped.pedGetPinBlock(0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
                                 ui.scrCls();
                                 pinold = pinblock1.Replace("-", "");
                             }
                             ui.scrCls();
                             ui.scrShowText("%P1200%F1ENTER %P1410NEW PIN%P0020");
-                            string pinblock2 = BitConverter.ToString(ped.pedGetPinBlock((byte)0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
+                            string pinblock2 = BitConverter.ToString(ped.pedGetPinBlock(0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
                             ui.scrCls();
                             pinNew = pinblock2.Replace("-", "");
 
@@ -2378,7 +2336,7 @@ namespace ZenroTra
 
                             ui.scrCls();
                             ui.scrShowText("%P1400%F1ENTER %P1410CONFIRM PIN%P0020");
-                            string pinblock3 = BitConverter.ToString(ped.pedGetPinBlock((byte)0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
+                            string pinblock3 = BitConverter.ToString(ped.pedGetPinBlock(0x01, "4,6", Encoding.ASCII.GetBytes(cardno), 0x00, 30000));
                             ui.scrCls();
                             pinCon = pinblock3.Replace("-", "");
 
@@ -2489,7 +2447,7 @@ namespace ZenroTra
             int intSum = 0;
             foreach (byte DataByte in DataBytes)
             {
-                intSum += (int)DataByte;
+                intSum += DataByte;
             }
             intSum = intSum & 255;
             return intSum.ToString("X2");
