@@ -191,14 +191,14 @@ namespace ZenroTra
             }
             else if (devname == "SUNYARD" && com_port == "1")
             {
-                System.IntPtr deli_1 = System.IntPtr.Zero;
+                System.IntPtr pVersion = System.IntPtr.Zero;
                 // 100 bytes of unmanaged memory are reserved for the DLL to fill with a
                 // NUL-terminated ANSI string.
-                deli_1 = Marshal.AllocHGlobal(100);
-                if (Sunyard_getVersion(deli_1) == 1)
+                pVersion = Marshal.AllocHGlobal(100);
+                if (Sunyard_getVersion(pVersion) == 1)
                 {
-                    ver_str = Marshal.PtrToStringAnsi(deli_1);
-                    Marshal.FreeHGlobal(deli_1);
+                    ver_str = Marshal.PtrToStringAnsi(pVersion);
+                    Marshal.FreeHGlobal(pVersion);
                     string[] strdet = ver_str.Split('-');
                     // The version is the 4 characters after the first one in the third '-' field.
                     // Fewer than three fields throws IndexOutOfRange.
@@ -208,7 +208,7 @@ namespace ZenroTra
                 }
                 else
                 {
-                    Marshal.FreeHGlobal(deli_1);
+                    Marshal.FreeHGlobal(pVersion);
                     log.CreateLogFile("getVersion     :  ERR  : Device Closed");
                     return "Error:-100";
                 }
@@ -578,12 +578,12 @@ namespace ZenroTra
             }
             else if (devname == "SUNYARD" && com_port == "1")
             {
-                System.IntPtr deli_1 = System.IntPtr.Zero;
-                deli_1 = Marshal.AllocHGlobal(30);
-                if (Sunyard_getDetails(deli_1) == 1)
+                System.IntPtr dev_det = System.IntPtr.Zero;
+                dev_det = Marshal.AllocHGlobal(30);
+                if (Sunyard_getDetails(dev_det) == 1)
                 {
-                    det_str = Marshal.PtrToStringAnsi(deli_1);
-                    Marshal.FreeHGlobal(deli_1);
+                    det_str = Marshal.PtrToStringAnsi(dev_det);
+                    Marshal.FreeHGlobal(dev_det);
                     string[] strdet = det_str.Split('|');
                     // The serial is normalised to 8 characters. "12345" becomes "00012345", and
                     // "ABC123456789" keeps its last 8, "23456789".
@@ -600,7 +600,7 @@ namespace ZenroTra
                 }
                 else
                 {
-                    Marshal.FreeHGlobal(deli_1);
+                    Marshal.FreeHGlobal(dev_det);
                     log.CreateLogFile("getDetails     :  ERR  : Device Closed");
                     return "Error:-101";
                 }
@@ -712,15 +712,15 @@ namespace ZenroTra
                 string track1 = "";
                 string track2 = "";
                 string pinBlock = "";
-                bool bflag = false;
+                bool swiped = false;
                 bool detected = false;
-                uint ji, jj, jl;
-                uint mi, mj, ml = 0;
+                uint msStart, mnStart, stStart;
+                uint msCurrent, mnCurrent, stCurrent = 0;
                 config_Pax();
                 baseSystem.beep();
                 sn = baseSystem.readSN();
                 ui.scrCls();
-                byte[] TSN = baseSystem.getTermInfo();
+                byte[] termInfo = baseSystem.getTermInfo();
 
                 if (PPK != "#")
                 {
@@ -742,29 +742,29 @@ namespace ZenroTra
                 }
 
                 // getTermInfo's first byte decides whether the swipe prompt is shown.
-                if (TSN[0] == '#')
+                if (termInfo[0] == '#')
                 {
                     ui.scrShowText("%P1400%F1Swipe  Card");
                 }
 
                 mag.magOpen();
                 mag.magReset();
-                ji = Convert.ToUInt32(DateTime.Now.Millisecond);
-                jl = Convert.ToUInt32(DateTime.Now.Second);
-                uint jh = Convert.ToUInt32(DateTime.Now.Hour);
-                jj = Convert.ToUInt32(DateTime.Now.Minute);
+                msStart = Convert.ToUInt32(DateTime.Now.Millisecond);
+                stStart = Convert.ToUInt32(DateTime.Now.Second);
+                uint hrStart = Convert.ToUInt32(DateTime.Now.Hour);
+                mnStart = Convert.ToUInt32(DateTime.Now.Minute);
                 // Milliseconds since midnight plus 60 s form the deadline. For example,
                 // 10:15:30.250 gives 36 930 250 + 60 000 = 36 990 250.
-                uint ji_start_time = (jh * 3600 * 1000) + (jj * 60 * 1000) + (jl * 1000) + ji + 60000;
-                uint ji_end_time;
+                uint endTime = (hrStart * 3600 * 1000) + (mnStart * 60 * 1000) + (stStart * 1000) + msStart + 60000;
+                uint hrCurrent;
                 // Checks for a swipe first, then for an inserted chip card, sleeping 1 s between
-                // checks. Only a swipe sets bflag, so an inserted card ends the wait but leads to
+                // checks. Only a swipe sets swiped, so an inserted card ends the wait but leads to
                 // the "0" branch below.
                 do
                 {
                     if (mag.magSwiped() == true)
                     {
-                        bflag = true;
+                        swiped = true;
                         detected = true;
                         break;
                     }
@@ -774,20 +774,20 @@ namespace ZenroTra
                         break;
                     }
                     System.Threading.Thread.Sleep(1000);
-                    mi = Convert.ToUInt32(DateTime.Now.Millisecond);
-                    ml = Convert.ToUInt32(DateTime.Now.Second);
-                    ji_end_time = Convert.ToUInt32(DateTime.Now.Hour);
+                    msCurrent = Convert.ToUInt32(DateTime.Now.Millisecond);
+                    stCurrent = Convert.ToUInt32(DateTime.Now.Second);
+                    hrCurrent = Convert.ToUInt32(DateTime.Now.Hour);
                     // Past midnight the hour counts on from 24.
-                    if (ji_end_time < jh) ji_end_time += 24;
-                    mj = Convert.ToUInt32(DateTime.Now.Minute);
+                    if (hrCurrent < hrStart) hrCurrent += 24;
+                    mnCurrent = Convert.ToUInt32(DateTime.Now.Minute);
                 }
-                while ((((ji_end_time * 3600 * 1000) + (mj * 60 * 1000) + (ml * 1000) + mi) < ji_start_time));
+                while ((((hrCurrent * 3600 * 1000) + (mnCurrent * 60 * 1000) + (stCurrent * 1000) + msCurrent) < endTime));
                 if (!detected)
                 {
                     ui.scrShowText("%P1400%F1Timed Out%P1410");
                 }
                 ui.scrCls();
-                if (bflag == true)
+                if (swiped == true)
                 {
                     name = expdt = cardno = track2data = msk_pan = null;
                     if (hsmmode == "0" || hsmmode == "2") //CLEAR
@@ -1483,79 +1483,79 @@ namespace ZenroTra
         public string readPortName(ref string devname)
         {
             log.CreateLogFile("ReadPortName   :  INFO : Entered ##########---");
-            ManagementObjectSearcher pname = null;
-            string discname = null;
-            string comPort1 = null;
+            ManagementObjectSearcher searcher = null;
+            string deviceName = null;
+            string comPort = null;
             int index = 0;
             int sunFlag = 0;
             //--------Write to File
             string file = "";
             file = @"C:\OBDAVIOKioskPinpad\pinpad.inf";
-            bool flag = false;
-            string substr = "COM";
+            bool portFound = false;
+            string comPrefix = "COM";
             log.CreateLogFile("ReadPortName : Entered ");
             try
             {
-                pname = new ManagementObjectSearcher("SELECT Name,Caption From Win32_PnPEntity");
+                searcher = new ManagementObjectSearcher("SELECT Name,Caption From Win32_PnPEntity");
                 // The first matching entity wins, and the checks run in this order. A name
                 // containing both "PAX" and another model string is reported as PAX.
-                foreach (ManagementObject port in pname.Get())
+                foreach (ManagementObject port in searcher.Get())
                 {
-                    discname = ((string)port.GetPropertyValue("Name"));
-                    if (discname == null)
+                    deviceName = ((string)port.GetPropertyValue("Name"));
+                    if (deviceName == null)
                     {
-                        discname = string.Empty;
+                        deviceName = string.Empty;
                     }
-                    if (discname.IndexOf("PAX") != -1)
+                    if (deviceName.IndexOf("PAX") != -1)
                     {
-                        log.CreateLogFile("Name1 : " + discname);
+                        log.CreateLogFile("Name1 : " + deviceName);
                         // The port is cut from the first "COM" to the end with ')' trimmed, so
                         // "PAX Device (COM5)" gives "COM5". A name without "COM" makes IndexOf
                         // return -1, and Substring then throws into the fallback search.
-                        index = discname.IndexOf(substr);
-                        string comPort_temp = discname.Substring(index, discname.Length - index);
-                        comPort1 = comPort_temp.TrimEnd(')');
+                        index = deviceName.IndexOf(comPrefix);
+                        string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                        comPort = comPort_temp.TrimEnd(')');
                         devname = "PAX";
                         Make = "PAX D180";
-                        log.CreateLogFile("readPortName   :  INFO : PAX " + comPort1);
-                        flag = true;
+                        log.CreateLogFile("readPortName   :  INFO : PAX " + comPort);
+                        portFound = true;
                         break;
                     }
-                    else if (discname.IndexOf("Castles") != -1)
+                    else if (deviceName.IndexOf("Castles") != -1)
                     {
-                        index = discname.IndexOf(substr);
-                        string comPort_temp = discname.Substring(index, discname.Length - index);
-                        comPort1 = comPort_temp.TrimEnd(')');
+                        index = deviceName.IndexOf(comPrefix);
+                        string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                        comPort = comPort_temp.TrimEnd(')');
                         devname = "CASTLES";
                         Make = "CASTLES V3000";
-                        log.CreateLogFile("readPortName   :  INFO : CASTLES " + comPort1);
-                        flag = true;
+                        log.CreateLogFile("readPortName   :  INFO : CASTLES " + comPort);
+                        portFound = true;
                         break;
                     }
-                    else if (discname.IndexOf("VX 805") != -1)
+                    else if (deviceName.IndexOf("VX 805") != -1)
                     {
                         log.CreateLogFile("VX 805");
-                        index = discname.IndexOf(substr);
-                        string comPort_temp = discname.Substring(index, discname.Length - index);
-                        comPort1 = comPort_temp.TrimEnd(')');
+                        index = deviceName.IndexOf(comPrefix);
+                        string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                        comPort = comPort_temp.TrimEnd(')');
                         devname = "VX 805";
                         Make = "Verifone VX 805";
-                        log.CreateLogFile("readPortName   :  INFO : VX 805 " + comPort1);
-                        flag = true;
+                        log.CreateLogFile("readPortName   :  INFO : VX 805 " + comPort);
+                        portFound = true;
                         break;
                     }
-                    else if (discname.IndexOf("VX 520") != -1)
+                    else if (deviceName.IndexOf("VX 520") != -1)
                     {
-                        index = discname.IndexOf(substr);
-                        string comPort_temp = discname.Substring(index, discname.Length - index);
-                        comPort1 = comPort_temp.TrimEnd(')');
+                        index = deviceName.IndexOf(comPrefix);
+                        string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                        comPort = comPort_temp.TrimEnd(')');
                         devname = "VX 520";
                         Make = "Verifone VX 520";
-                        log.CreateLogFile("readPortName   :  INFO : VX 520 " + comPort1);
-                        flag = true;
+                        log.CreateLogFile("readPortName   :  INFO : VX 520 " + comPort);
+                        portFound = true;
                         break;
                     }
-                    else if (((discname.IndexOf("HID-compliant device") != -1) && (sunFlag == 0)))
+                    else if (((deviceName.IndexOf("HID-compliant device") != -1) && (sunFlag == 0)))
                     {                        
                         try
                         {
@@ -1579,7 +1579,7 @@ namespace ZenroTra
                             sunFlag = 1;
                         }
                     }
-                    else if (((discname.IndexOf("HID-compliant vendor-defined device") != -1) && (sunFlag == 0)))
+                    else if (((deviceName.IndexOf("HID-compliant vendor-defined device") != -1) && (sunFlag == 0)))
                     {                       
                         try
                         {
@@ -1600,34 +1600,34 @@ namespace ZenroTra
                             sunFlag = 1;
                         }
                     }
-                    else if (((discname.IndexOf("SAGEM") != -1) && (discname.IndexOf(substr) != -1)))
+                    else if (((deviceName.IndexOf("SAGEM") != -1) && (deviceName.IndexOf(comPrefix) != -1)))
                     {
-                        index = discname.IndexOf(substr);
-                        string comPort_temp = discname.Substring(index, discname.Length - index);
-                        comPort1 = comPort_temp.TrimEnd(')');
+                        index = deviceName.IndexOf(comPrefix);
+                        string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                        comPort = comPort_temp.TrimEnd(')');
                         devname = "SAGEM";
-                        log.CreateLogFile("readPortName   :  INFO : SAGEM " + comPort1);
-                        flag = true;
+                        log.CreateLogFile("readPortName   :  INFO : SAGEM " + comPort);
+                        portFound = true;
                         break;
                     }
                 }
-                pname.Dispose();
+                searcher.Dispose();
                 // The found port is written to pinpad.inf. Several public methods delete that file
                 // first, so it only ever holds the result of the latest successful scan.
-                if (flag == true)
+                if (portFound == true)
                 {
                     // OpenOrCreate does not truncate. A shorter port name written over a longer
                     // one leaves trailing characters from the old content in the file.
                     FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
-                    StreamWriter m_streamWriter = new System.IO.StreamWriter(fs);
-                    m_streamWriter.WriteLine(comPort1);
-                    m_streamWriter.Close();
+                    StreamWriter writer = new System.IO.StreamWriter(fs);
+                    writer.WriteLine(comPort);
+                    writer.Close();
                     fs.Close();
-                    return comPort1;
+                    return comPort;
                 }
                 else
                 {
-                    return comPort1;
+                    return comPort;
                 }
             }
             catch (Exception ex)
@@ -1641,42 +1641,42 @@ namespace ZenroTra
                 try
                 {
                     log.CreateLogFile("Search 1 Dispose : Start of search 2");
-                    ManagementObjectSearcher pname_new = null;
-                    pname_new = new ManagementObjectSearcher("SELECT * From Win32_PnPEntity");
-                    foreach (ManagementObject port in pname_new.Get())
+                    ManagementObjectSearcher fallbackSearcher = null;
+                    fallbackSearcher = new ManagementObjectSearcher("SELECT * From Win32_PnPEntity");
+                    foreach (ManagementObject port in fallbackSearcher.Get())
                     {
-                        discname = ((string)port.GetPropertyValue("Name"));
-                        if (discname == null)
+                        deviceName = ((string)port.GetPropertyValue("Name"));
+                        if (deviceName == null)
                         {
-                            discname = string.Empty;
+                            deviceName = string.Empty;
                         }
-                        log.CreateLogFile("NAME :" + discname);
-                        if (discname.IndexOf("PAX") != -1)
+                        log.CreateLogFile("NAME :" + deviceName);
+                        if (deviceName.IndexOf("PAX") != -1)
                         {
                             log.CreateLogFile("PAX");
-                            index = discname.IndexOf(substr);
-                            string comPort_temp = discname.Substring(index, discname.Length - index);
-                            comPort1 = comPort_temp.TrimEnd(')');
+                            index = deviceName.IndexOf(comPrefix);
+                            string comPort_temp = deviceName.Substring(index, deviceName.Length - index);
+                            comPort = comPort_temp.TrimEnd(')');
                             devname = "PAX";
                             Make = "PAX D180";
-                            log.CreateLogFile("readPortName   :  INFO : PAX " + comPort1);
-                            flag = true;
+                            log.CreateLogFile("readPortName   :  INFO : PAX " + comPort);
+                            portFound = true;
                             break;
                         }
                     }
-                    pname_new.Dispose();
-                    if (flag == true)
+                    fallbackSearcher.Dispose();
+                    if (portFound == true)
                     {
                         FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
-                        StreamWriter m_streamWriter = new System.IO.StreamWriter(fs);
-                        m_streamWriter.WriteLine(comPort1);
-                        m_streamWriter.Close();
+                        StreamWriter writer = new System.IO.StreamWriter(fs);
+                        writer.WriteLine(comPort);
+                        writer.Close();
                         fs.Close();
-                        return comPort1;
+                        return comPort;
                     }
                     else
                     {
-                        return comPort1;
+                        return comPort;
                     }
                 }
                 catch (Exception eb)
@@ -1733,13 +1733,13 @@ namespace ZenroTra
                         return "0";
                     }
                 }
-                System.IntPtr deli_1 = System.IntPtr.Zero;
-                deli_1 = Marshal.AllocHGlobal(30);
+                System.IntPtr pdev = System.IntPtr.Zero;
+                pdev = Marshal.AllocHGlobal(30);
                 // Refreshes det_str with the 8-character serial that ends every successful reply.
                 // If this call fails, the value from an earlier call is used.
-                if (Sunyard_getDetails(deli_1) == 1)
+                if (Sunyard_getDetails(pdev) == 1)
                 {
-                    det_str = Marshal.PtrToStringAnsi(deli_1);
+                    det_str = Marshal.PtrToStringAnsi(pdev);
                     string[] strdet = det_str.Split('|');
                     if (strdet[1].Length < 8)
                     {
@@ -1750,7 +1750,7 @@ namespace ZenroTra
                         det_str = strdet[1].Substring(strdet[1].Length - 8, 8);
                     }
                 }
-                Marshal.FreeHGlobal(deli_1);
+                Marshal.FreeHGlobal(pdev);
 
                 if (hsmmode == "3")
                 {
@@ -2113,10 +2113,10 @@ namespace ZenroTra
             string sn;
             string track1 = "";
             string track2 = "";
-            bool bflag = false;
+            bool swiped = false;
             bool detected = false;
-            uint ji, jj, jl;
-            uint mi, mj, ml = 0;
+            uint msStart, mnStart, stStart;
+            uint msCurrent, mnCurrent, stCurrent = 0;
             string pinNew = "";
             string pinCon = "";
             string pinold = "";
@@ -2128,7 +2128,7 @@ namespace ZenroTra
                     baseSystem.beep();
                     sn = baseSystem.readSN();
                     ui.scrCls();
-                    byte[] TSN = baseSystem.getTermInfo();
+                    byte[] termInfo = baseSystem.getTermInfo();
 
                     if (PPK != "#")
                     {
@@ -2147,50 +2147,50 @@ namespace ZenroTra
                         }
                     }
 
-                    if (TSN[0] == '#')
+                    if (termInfo[0] == '#')
                     {
                         ui.scrShowText("%P1400%F1Swipe  Card %P1410Insert Card");
                     }
 
                     mag.magOpen();
                     mag.magReset();
-                    ji = Convert.ToUInt32(DateTime.Now.Millisecond);
-                    jl = Convert.ToUInt32(DateTime.Now.Second);
-                    uint jh = Convert.ToUInt32(DateTime.Now.Hour);
-                    jj = Convert.ToUInt32(DateTime.Now.Minute);
-                    uint ji_start_time = (jh * 3600 * 1000) + (jj * 60 * 1000) + (jl * 1000) + ji + 60000;
-                    uint ji_end_time;
+                    msStart = Convert.ToUInt32(DateTime.Now.Millisecond);
+                    stStart = Convert.ToUInt32(DateTime.Now.Second);
+                    uint hrStart = Convert.ToUInt32(DateTime.Now.Hour);
+                    mnStart = Convert.ToUInt32(DateTime.Now.Minute);
+                    uint endTime = (hrStart * 3600 * 1000) + (mnStart * 60 * 1000) + (stStart * 1000) + msStart + 60000;
+                    uint hrCurrent;
                     do
                     {
                         if (mag.magSwiped() == true)
                         {
-                            bflag = true;
+                            swiped = true;
                             detected = true;
                             break;
                         }
                         else if (icc.iccDetect(0x00))
                         {
-                            // An inserted chip card ends the wait but leaves bflag false, so the
+                            // An inserted chip card ends the wait but leaves swiped false, so the
                             // method reaches the final "0", which ChangePin reports as -104.
-                            bflag = false;
+                            swiped = false;
                             detected = true;
                             break;
                         }
                         System.Threading.Thread.Sleep(1000);
-                        mi = Convert.ToUInt32(DateTime.Now.Millisecond);
-                        ml = Convert.ToUInt32(DateTime.Now.Second);
-                        ji_end_time = Convert.ToUInt32(DateTime.Now.Hour);
+                        msCurrent = Convert.ToUInt32(DateTime.Now.Millisecond);
+                        stCurrent = Convert.ToUInt32(DateTime.Now.Second);
+                        hrCurrent = Convert.ToUInt32(DateTime.Now.Hour);
                         // Past midnight the hour counts on from 24.
-                        if (ji_end_time < jh) ji_end_time += 24;
-                        mj = Convert.ToUInt32(DateTime.Now.Minute);
+                        if (hrCurrent < hrStart) hrCurrent += 24;
+                        mnCurrent = Convert.ToUInt32(DateTime.Now.Minute);
                     }
-                    while ((((ji_end_time * 3600 * 1000) + (mj * 60 * 1000) + (ml * 1000) + mi) < ji_start_time));
+                    while ((((hrCurrent * 3600 * 1000) + (mnCurrent * 60 * 1000) + (stCurrent * 1000) + msCurrent) < endTime));
                     if (!detected)
                     {
                         ui.scrShowText("%P1400%F1Timed Out%P1410");
                     }
                     ui.scrCls();
-                    if (bflag == true)
+                    if (swiped == true)
                     {
                         name = expdt = cardno = track2data = msk_pan = null;
                         if (hsmmode == "0" || hsmmode == "2") //CLEAR
@@ -2366,7 +2366,7 @@ namespace ZenroTra
 
                 }
 
-                if (bflag == true)
+                if (swiped == true)
                 {
                     if (Pin_flag == "0")
                     {
